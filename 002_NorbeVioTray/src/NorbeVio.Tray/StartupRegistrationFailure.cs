@@ -1,0 +1,12 @@
+namespace NorbeVio.Tray;
+
+internal enum StartupRegistrationFailure
+{
+    None,
+    InstalledTrayMissing,
+    RequiresInstalledTray,
+    ReadFailed,
+    WriteFailed,
+    DeleteFailed,
+    VerificationFailed
+}

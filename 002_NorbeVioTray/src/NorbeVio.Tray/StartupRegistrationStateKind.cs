@@ -1,0 +1,9 @@
+namespace NorbeVio.Tray;
+
+internal enum StartupRegistrationStateKind
+{
+    EnabledCorrect,
+    Missing,
+    Stale,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace NorbeVio.Tray;
+
+internal enum StartupRegistrationValueKind
+{
+    String,
+    Other
+}

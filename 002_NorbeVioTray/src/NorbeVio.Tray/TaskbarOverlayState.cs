@@ -1,0 +1,11 @@
+namespace NorbeVio.Tray;
+
+internal enum TaskbarOverlayState
+{
+    None,
+    Connected,
+    Disconnected,
+    Connecting,
+    Disconnecting,
+    Faulted
+}

@@ -1,0 +1,8 @@
+namespace NorbeVio.Tray;
+
+internal enum TrayUpdateUserAction
+{
+    DownloadNow,
+    InstallNow,
+    Later
+}

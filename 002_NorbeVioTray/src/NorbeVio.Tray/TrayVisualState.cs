@@ -1,0 +1,9 @@
+namespace NorbeVio.Tray;
+
+internal enum TrayVisualState
+{
+    Neutral,
+    Disconnected,
+    Transitional,
+    Protected
+}

@@ -1,0 +1,8 @@
+namespace NorbeVio.Service.Configuration;
+
+public enum AppUpdateAuthenticityPolicy
+{
+    RequireTrustedPublisher,
+    AllowUnsignedClosedBeta,
+    RequireArtifactSigning
+}

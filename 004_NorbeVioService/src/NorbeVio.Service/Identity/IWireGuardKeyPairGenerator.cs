@@ -1,0 +1,6 @@
+namespace NorbeVio.Service.Identity;
+
+public interface IWireGuardKeyPairGenerator
+{
+    WireGuardKeyPair Generate();
+}

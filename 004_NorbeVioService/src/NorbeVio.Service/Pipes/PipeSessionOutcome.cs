@@ -1,0 +1,10 @@
+namespace NorbeVio.Service.Pipes;
+
+public enum PipeSessionOutcome
+{
+    Completed,
+    RequestReadTimedOut,
+    ResponseWriteTimedOut,
+    ClientDisconnected,
+    ServiceStopping
+}

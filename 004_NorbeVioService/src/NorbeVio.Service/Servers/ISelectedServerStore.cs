@@ -1,0 +1,7 @@
+namespace NorbeVio.Service.Servers;
+
+public interface ISelectedServerStore
+{
+    Task<string?> LoadAsync(CancellationToken cancellationToken = default);
+    Task SaveAsync(string? serverId, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+using NorbeVio.Shared.Models;
+
+namespace NorbeVio.Service.Servers;
+
+public interface IServerUpdater
+{
+    Task<ServerCatalog?> LoadCachedAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,11 @@
+namespace NorbeVio.Service.Updates;
+
+public enum AppUpdateInstallAuthorizationFailure
+{
+    None,
+    AlreadyInProgress,
+    CandidateNoLongerNewer,
+    VerificationFailed,
+    AuthorizationStorageFailed,
+    InvalidAuthorization
+}

@@ -1,0 +1,6 @@
+namespace NorbeVio.Service.Vpn;
+
+public interface IWindowsNetworkChangeTransition
+{
+    Task<bool> DisconnectForPhysicalNetworkChangeAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+namespace NorbeVio.Service.Vpn;
+
+public interface IWindowsWireGuardStartupRecoveryController
+{
+    Task<bool> RecoverSurvivingTunnelAsync(CancellationToken cancellationToken = default);
+}

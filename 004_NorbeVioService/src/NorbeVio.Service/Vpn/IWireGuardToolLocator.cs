@@ -1,0 +1,6 @@
+namespace NorbeVio.Service.Vpn;
+
+public interface IWireGuardToolLocator
+{
+    string GetWireGuardExecutablePath();
+}

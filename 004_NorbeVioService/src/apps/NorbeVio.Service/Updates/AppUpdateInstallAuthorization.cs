@@ -1,0 +1,20 @@
+using NorbeVio.Shared.Models;
+
+namespace NorbeVio.Service.Updates;
+
+public sealed record AppUpdateInstallAuthorizationResult(
+    AppUpdateInstallAuthorizationFailure Failure,
+    AppUpdateInstallationInfo? Installation,
+    AppUpdateAuthenticityState AuthenticityState,
+    string InstalledVersion)
+{
+    public bool Success => Failure == AppUpdateInstallAuthorizationFailure.None;
+}
+
+public enum AppUpdateInstallAuthorizationFailure
+{
+    None,
+    InstallerMissing,
+    FeedStale,
+    ActiveOperationBusy
+}
