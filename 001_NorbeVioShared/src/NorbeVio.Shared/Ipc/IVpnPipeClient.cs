@@ -1,0 +1,6 @@
+namespace NorbeVio.Shared.Ipc;
+
+public interface IVpnPipeClient
+{
+    Task<VpnResponse> SendAsync(VpnCommand command, CancellationToken cancellationToken = default);
+}
