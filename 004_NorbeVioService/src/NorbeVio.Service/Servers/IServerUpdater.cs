@@ -5,4 +5,5 @@ namespace NorbeVio.Service.Servers;
 public interface IServerUpdater
 {
     Task<ServerCatalog?> LoadCachedAsync(CancellationToken cancellationToken = default);
+    Task SaveCachedAsync(ServerCatalog catalog, CancellationToken cancellationToken = default);
 }

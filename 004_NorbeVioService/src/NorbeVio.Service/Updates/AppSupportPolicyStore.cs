@@ -62,7 +62,7 @@ public sealed class AppSupportPolicyStore : IAppSupportPolicyStore
         using IDisposable storageBinding =
             FixedProductionStorage.BindRuntimeDirectory(
                 _options.DataDirectory,
-                createMissing: false);
+                createIfMissing: false);
 
         if (!File.Exists(path))
         {
@@ -285,7 +285,7 @@ public sealed class AppSupportPolicyStore : IAppSupportPolicyStore
         using IDisposable storageBinding =
             FixedProductionStorage.BindRuntimeDirectory(
                 directory,
-                createMissing: true);
+                createIfMissing: true);
         if ((File.GetAttributes(directory) &
              FileAttributes.ReparsePoint) != 0)
         {

@@ -23,7 +23,7 @@ public static class ArtifactSigningTrustPolicy
         && string.Equals(signedVersion?.TrimEnd(' '), expectedVersion, StringComparison.Ordinal);
 
     public static AppUpdateTrustReason Evaluate(AuthenticodeInspectionResult inspection) =>
-        inspection.Status is AuthenticodeSignatureStatus.NotSigned
+        inspection.Status is AuthenticodeSignatureStatus.Unsigned
             ? AppUpdateTrustReason.NotSigned
             : inspection.Status is AuthenticodeSignatureStatus.UntrustedCertificate
                 ? AppUpdateTrustReason.ChainMismatch

@@ -7,8 +7,8 @@ public sealed record AppUpdateAuthenticityVerificationResult(
     AppUpdateTrustReason Reason = AppUpdateTrustReason.NotChecked,
     string? SignedProductVersion = null)
 {
-    public bool IsAccepted => State is AppUpdateAuthenticityState.Trusted
-        or AppUpdateAuthenticityState.LocallyTrustedDevelopment;
+    public bool IsAccepted => State is AppUpdateAuthenticityState.Verified
+        or AppUpdateAuthenticityState.NotRequired;
 }
 
 public interface IAppUpdateAuthenticityVerifier
@@ -20,6 +20,6 @@ public interface IAppUpdateAuthenticityVerifier
         string expectedVersion,
         CancellationToken cancellationToken = default) =>
         Task.FromResult(new AppUpdateAuthenticityVerificationResult(
-            AppUpdateAuthenticityState.Invalid,
+            AppUpdateAuthenticityState.InvalidSignature,
             AppUpdateTrustReason.VersionMismatch));
 }

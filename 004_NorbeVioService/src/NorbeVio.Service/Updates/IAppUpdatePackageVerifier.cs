@@ -5,8 +5,8 @@ namespace NorbeVio.Service.Updates;
 
 public sealed record AppUpdatePackageVerificationResult(AppUpdateAuthenticityState AuthenticityState)
 {
-    public bool IsAccepted => AuthenticityState is AppUpdateAuthenticityState.Trusted
-        or AppUpdateAuthenticityState.LocallyTrustedDevelopment;
+    public bool IsAccepted => AuthenticityState is AppUpdateAuthenticityState.Verified
+        or AppUpdateAuthenticityState.NotRequired;
 }
 
 /// <summary>

@@ -304,7 +304,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
         VpnCommandType.SelectServer => SelectServerAsync(command.ServerId, cancellationToken),
         VpnCommandType.GetSelectedServer => GetSelectedServerAsync(cancellationToken),
         VpnCommandType.UpdateServers => UpdateServersAsync(cancellationToken),
-        VpnCommandType.RegisterDevice => RegisterDeviceAsync(cancellationToken),
+        VpnCommandType.RegisterDevice => RegisterDeviceAsync(command.DeviceName, cancellationToken),
         VpnCommandType.Login => LoginAsync(command.Email, command.Password, cancellationToken),
         VpnCommandType.Logout => LogoutAsync(cancellationToken),
         VpnCommandType.ApplicationQuit => ApplicationQuitAsync(cancellationToken),

@@ -57,7 +57,7 @@ public sealed class WindowsNetworkPolicyOwnershipStore : IWindowsNetworkPolicyOw
     public async Task SaveAsync(WindowsNetworkPolicyOwnership ownership, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(ownership);
-        using var storageBinding = FixedProductionStorage.BindRuntimeDirectory(Path.GetDirectoryName(StatePath), create: true);
+        using var storageBinding = FixedProductionStorage.BindRuntimeDirectory(Path.GetDirectoryName(StatePath), createIfMissing: true);
         var temporaryPath = $"{StatePath}.{Guid.NewGuid():N}.tmp";
         try
         {
@@ -93,7 +93,7 @@ public sealed class WindowsNetworkPolicyOwnershipStore : IWindowsNetworkPolicyOw
     public Task DeleteAsync(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        using (FixedProductionStorage.BindRuntimeDirectory(Path.GetDirectoryName(StatePath), create: false))
+        using (FixedProductionStorage.BindRuntimeDirectory(Path.GetDirectoryName(StatePath), createIfMissing: false))
         {
             File.Delete(StatePath);
         }

@@ -48,14 +48,13 @@ public sealed partial class VpnCoordinator
             && verifiedCandidate is not null
             && !string.IsNullOrWhiteSpace(verifiedDownloadPath))
         {
-            var verificationStatus = prepareResult.AuthenticityState is AppUpdateAuthenticityState.Unknown
-                ? AppUpdateAuthenticityState.Cyrafen2026SingleKeySpkiPinV1
+            var verificationStatus = prepareResult.AuthenticityState is AppUpdateAuthenticityState.NotChecked
+                ? AppUpdateAuthenticityState.UntrustedPublicKey
                 : prepareResult.AuthenticityState;
             var failedUpdate = BuildCandidateUpdate(
                 verifiedCandidate,
                 verifiedDownloadPath,
-                AppUpdateState.Failed,
-                errorCode: null,
+                AppUpdateState.VerificationFailed,
                 authenticityState: verificationStatus);
             SetAppUpdate(failedUpdate);
             SetAppUpdateInstallation(null);
@@ -93,7 +92,7 @@ public sealed partial class VpnCoordinator
         SetAppUpdateInstallation(null);
         return CreateResponse(
             true,
-            reason is AppUpdateInstallReleaseReason.ElevationDeclined
+            reason is AppUpdateInstallReleaseReason.UacCanceled
                 ? "App update elevation was canceled. The verified update can be retried."
                 : "App update launch failed. The verified update can be retried.");
     }
@@ -117,6 +116,11 @@ public sealed partial class VpnCoordinator
         }
 
         SetAppUpdateInstallation(result.Installation);
+        if (result.Installation?.State == AppUpdateInstallationState.Succeeded)
+        {
+            return CreateResponse(true, "The app update installation completed.");
+        }
+
         return CreateResponse(
             false,
             "The app update installation did not complete. The verified update can be retried.",

@@ -74,7 +74,7 @@ public sealed partial class VpnCoordinator
                 Message = $"Selected server: {selectedServer.Name}",
                 LastUpdatedUtc = _timeProvider.GetUtcNow()
             });
-            _wireGuardTunnelRuntimeState.SetSelectedServer(selectedServer);
+            _wireGuardRuntimeState.SetSelectedServer(selectedServer);
 
             return CreateResponse(true, $"Selected server: {selectedServer.Name}");
         }
@@ -140,7 +140,7 @@ public sealed partial class VpnCoordinator
         }
     }
 
-    private async Task<VpnResponse> RegisterDeviceAsync(CancellationToken cancellationToken)
+    private async Task<VpnResponse> RegisterDeviceAsync(string? deviceName, CancellationToken cancellationToken)
     {
         await _commandLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -151,7 +151,7 @@ public sealed partial class VpnCoordinator
                 return CreateResponse(false, "Please log in to NorbeVio.", "logged_out", account: _account);
             }
 
-            var profile = await EnsureApiVpnProfileAsync(null, cancellationToken, allowProvisionedConfigReplacement: true).ConfigureAwait(false);
+            var profile = await EnsureApiVpnProfileAsync(deviceName, cancellationToken, allowProvisionedConfigReplacement: true).ConfigureAwait(false);
             return CreateResponse(true, "VPN profile ready.", null, null, null, profile, _account);
         }
         catch (CyrafenApiException ex) when (IsAuthoritativeAccessRejection(ex))
@@ -214,7 +214,7 @@ public sealed partial class VpnCoordinator
 
             try
             {
-                await _apiClient.RevokeSessionAsync(cancellationToken).ConfigureAwait(false);
+                await _cyrafenApiClient.RevokeSessionAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex) when (
                 ex is CyrafenApiException or HttpRequestException or TaskCanceledException
@@ -385,7 +385,7 @@ public sealed partial class VpnCoordinator
 
         ClearWarning(null);
 
-        var hasRecoveryController = _windowsController as IWindowsWireGuardRecoveryController;
+        var hasRecoveryController = _wireGuardController as IWindowsWireGuardRecoveryController;
         var requiresWindowsSecurityTeardown = hasRecoveryController is not null
             && hasRecoveryController.NetworkSecurityState != WindowsNetworkSecurityState.DisconnectedOpen;
         if (status.State != VpnConnectionState.Disconnected || requiresWindowsSecurityTeardown)
@@ -398,7 +398,7 @@ public sealed partial class VpnCoordinator
                 LastUpdatedUtc = _timeProvider.GetUtcNow()
             });
 
-            var controllerReportedSuccess = await _windowsController.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+            var controllerReportedSuccess = await _wireGuardController.DisconnectAsync(cancellationToken).ConfigureAwait(false);
             var terminalStateConfirmed = await RefreshConnectionStateAsync(
                 cancellationToken,
                 preserveConfirmedStateOnFailure: true).ConfigureAwait(false);

@@ -209,7 +209,7 @@ public sealed class WindowsNetworkPolicyManager : IWindowsNetworkPolicyManager
         {
             SetState(SecurityState == WindowsNetworkSecurityState.ReconnectingBlocked
                 ? WindowsNetworkSecurityState.ReconnectingBlocked
-                : WindowsNetworkSecurityState.TunnelingBlocked);
+                : WindowsNetworkSecurityState.ConnectingBlocked);
             var tunnelIndex = await _routeManager
                 .WaitForInterfaceAsync(tunnelInterfaceName, cancellationToken)
                 .ConfigureAwait(false);
@@ -567,7 +567,7 @@ public sealed class WindowsNetworkPolicyManager : IWindowsNetworkPolicyManager
                 IReadOnlyList<ManagedRouteRecord> preRouteBypasses =
                     plan.InstalledRoutes
                         .Where(route =>
-                            route.Kind == ManagedRouteKind.PreTunnelControl &&
+                            route.Kind == ManagedRouteKind.ControlPlane &&
                             route.Installed)
                         .ToArray();
 

@@ -114,7 +114,7 @@ public sealed class UpdateClient(
         var downloadDirectory = AppUpdateStorage.GetDownloadDirectory(_options);
         var destinationPath = AppUpdateStorage.GetDestinationPath(_options, expectedSha256);
 
-        using var storageBinding = FixedProductionStorage.BindRuntimeDirectory(downloadDirectory, ensureExists: true);
+        using var storageBinding = FixedProductionStorage.BindRuntimeDirectory(downloadDirectory, createIfMissing: true);
         await PrepareSecureDownloadDirectoryAsync(downloadDirectory, cancellationToken).ConfigureAwait(false);
 
         if (File.Exists(destinationPath) &&

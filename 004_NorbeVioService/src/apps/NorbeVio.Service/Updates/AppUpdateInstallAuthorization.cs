@@ -10,11 +10,3 @@ public sealed record AppUpdateInstallAuthorizationResult(
 {
     public bool Success => Failure == AppUpdateInstallAuthorizationFailure.None;
 }
-
-public enum AppUpdateInstallAuthorizationFailure
-{
-    None,
-    InstallerMissing,
-    FeedStale,
-    ActiveOperationBusy
-}

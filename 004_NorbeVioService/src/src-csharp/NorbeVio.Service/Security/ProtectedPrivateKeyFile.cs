@@ -119,7 +119,7 @@ public sealed class ProtectedPrivateKeyFile
 
         Beta1StorageMigration.BeforeIdentityMutation(legacyPath);
         using var writeBinding = FixedProductionStorage.BindRuntimeDirectory(
-            Path.GetDirectoryName(legacyPath), writable: true);
+            Path.GetDirectoryName(legacyPath), createIfMissing: true);
         var ciphertext = protector.Protect(plaintext, purpose, localMachine: false);
         prepareCiphertext?.Invoke(ciphertext);
         Beta1StorageMigration.StageIdentityPublication(legacyPath, ciphertext);

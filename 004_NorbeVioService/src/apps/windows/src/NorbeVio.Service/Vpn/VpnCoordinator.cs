@@ -34,7 +34,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
                 ? _appUpdateCandidateId
                 : Guid.NewGuid().ToString("N");
             var preserveState = sameCandidate
-                && unchangedStateToPreserve?.State is AppUpdateState.BlockedInUse or AppUpdateState.Failed
+                && unchangedStateToPreserve?.State is AppUpdateState.VerificationFailed
                 && string.Equals(
                     unchangedStateToPreserve.CandidateId,
                     candidateId,
@@ -50,7 +50,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
             _appUpdate = BuildCandidateUpdate(
                 result.Candidate,
                 candidateId,
-                result.Candidate.Mandatory ? AppUpdateState.Required : AppUpdateState.Available);
+                result.Candidate.Mandatory ? AppUpdateState.RequiredUpdateAvailable : AppUpdateState.UpdateAvailable);
             return _appUpdate;
         }
     }
@@ -60,7 +60,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
         string candidateId,
         AppUpdateState state,
         string? downloadedFilePath = null,
-        AppUpdateAuthenticityState authenticityState = AppUpdateAuthenticityState.SignatureRequired)
+        AppUpdateAuthenticityState authenticityState = AppUpdateAuthenticityState.NotChecked)
     {
         return AppUpdateInfo.ForCandidate(
             state,
@@ -95,8 +95,8 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
     private AppUpdateInstallationInfo? GetPublicAppUpdateInstallation()
     {
         var installation = GetAppUpdateInstallation();
-        return installation?.State is AppUpdateInstallationState.VerifyingHelper
-            or AppUpdateInstallationState.Installing
+        return installation?.State is AppUpdateInstallationState.Launching
+            or AppUpdateInstallationState.Starting
             ? installation
             : null;
     }
@@ -117,14 +117,14 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
 
     private bool IsAppUpdateInstallationHandoffActive()
     {
-        if (ld?.HasActiveAuthorization == true)
+        if (_appUpdateInstallManager?.HasActiveAuthorization == true)
         {
             return true;
         }
 
         var installation = GetAppUpdateInstallation();
         return installation is not null
-            && installation.State == AppUpdateInstallationState.StartingHelper;
+            && installation.State == AppUpdateInstallationState.Authorized;
     }
 
     private (
@@ -275,7 +275,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
             State = VpnConnectionState.Error,
             Account = _account,
             Message = "Account access is valid, but the secure tunnel could not reconnect. Network traffic remains blocked.",
-            LastUpdatedUtc = lb.GetUtcNow()
+            LastUpdatedUtc = _timeProvider.GetUtcNow()
         };
 
     private VpnStatusSnapshot BuildReconnectVerificationStateLocked(VpnStatusSnapshot status) =>
@@ -283,7 +283,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
         {
             State = VpnConnectionState.Connecting,
             Message = "Validating VPN access over the bounded recovery path. Other network traffic remains blocked.",
-            LastUpdatedUtc = lb.GetUtcNow()
+            LastUpdatedUtc = _timeProvider.GetUtcNow()
         };
 
     private VpnStatusSnapshot BuildReconnectAuthenticationFailedStateLocked(VpnStatusSnapshot status) =>
@@ -291,7 +291,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
         {
             Account = _account,
             Message = "Wrong email or password.",
-            LastUpdatedUtc = lb.GetUtcNow()
+            LastUpdatedUtc = _timeProvider.GetUtcNow()
         };
 
     private VpnStatusSnapshot BuildReconnectReauthenticationStateLocked(VpnStatusSnapshot status) =>
@@ -303,7 +303,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
                 : _account.SubscriptionActive
                     ? "Logged in. Subscription active."
                     : "Logged in. Subscription inactive.",
-            LastUpdatedUtc = lb.GetUtcNow()
+            LastUpdatedUtc = _timeProvider.GetUtcNow()
         };
 
     private VpnStatusSnapshot BuildLogoutFailedStateLocked(VpnStatusSnapshot status)
@@ -321,7 +321,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
             }
         };
 
-        updated.LastUpdatedUtc = lb.GetUtcNow();
+        updated.LastUpdatedUtc = _timeProvider.GetUtcNow();
         return updated;
     }
 
