@@ -43,9 +43,7 @@ public sealed class ServiceHostTests
 
     private static async Task<VpnResponse> SendRawLineAsync(ServiceHarness harness, string line)
     {
-        var pipeName = harness.Services.GetService(typeof(NorbeVio.Service.Pipes.VpnIpcTimeoutPolicy)) is NorbeVio.Service.Pipes.VpnIpcTimeoutPolicy policy
-            ? policy.PipeName
-            : throw new InvalidOperationException();
+        var pipeName = harness.Get<NorbeVio.Service.Pipes.VpnIpcTimeoutPolicy>().PipeName;
         await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(5000);
         await pipe.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));

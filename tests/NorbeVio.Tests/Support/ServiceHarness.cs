@@ -39,14 +39,30 @@ public sealed class ServiceHarness : IAsyncDisposable
 
     public IServiceProvider Services => _host!.Services;
 
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
     public IVpnPipeClient Client => new NamedPipeVpnClient(".", _pipeName);
 
     public static async Task<ServiceHarness> StartAsync(bool startService = true)
     {
-        var controlPlane = await ControlPlaneStandIn.StartAsync(
-            ["https://0.0.0.0:443"],
-            Path.Combine(AppContext.BaseDirectory, "standin-data.json"),
-            X509Certificate2.CreateFromPemFile("/etc/norbevio-standin/localhost.crt", "/etc/norbevio-standin/localhost.key"));
+        ControlPlaneStandIn controlPlane;
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                controlPlane = await ControlPlaneStandIn.StartAsync(
+                    ["https://0.0.0.0:443"],
+                    Path.Combine(AppContext.BaseDirectory, "standin-data.json"),
+                    X509Certificate2.CreateFromPemFile("/etc/norbevio-standin/localhost.crt", "/etc/norbevio-standin/localhost.key"));
+                break;
+            }
+            catch (IOException) when (attempt < 120)
+            {
+                // Port 443 is held by another run on this machine; wait for it.
+                await Task.Delay(1000);
+            }
+        }
+
         var harness = new ServiceHarness(controlPlane);
         if (startService)
         {

@@ -46,7 +46,7 @@ public sealed partial class VpnCoordinator
         {
             _logger.LogWarning(ex, "The app update check failed.");
             var current = GetAppUpdate();
-            if (current.CandidateId is null)
+            if (current.State is not (AppUpdateState.Downloading or AppUpdateState.ReadyToInstall))
             {
                 ClearAppUpdateCandidate(AppUpdateInfo.CheckFailed(current.CurrentVersion));
             }
