@@ -52,7 +52,11 @@ public sealed partial class VpnCoordinator
                 {
                     await _deviceIdentity.ClearAsync(cancellationToken).ConfigureAwait(false);
                     await _clientIdentityStore.ClearForAccountSwitchAsync(cancellationToken).ConfigureAwait(false);
-                    _serverMigrationStore?.ClearAsync(cancellationToken);
+                    if (_serverMigrationStore is not null)
+                    {
+                        await _serverMigrationStore.ClearAsync(cancellationToken).ConfigureAwait(false);
+                    }
+
                     ClearRuntimeIdentityState(preserveRemoteIdentity: false);
                 }
             }
