@@ -49,6 +49,8 @@ public static class Program
         services.AddSingleton<IAppUpdateAuthenticityVerifier, AuthenticodeVerifier>();
         services.AddSingleton<IAppUpdatePackageVerifier, AppUpdatePackageVerifier>();
         services.AddSingleton<IAppSupportPolicyStore, AppSupportPolicyStore>();
+        services.AddSingleton<IAppUpdateInstallStateStore, AppUpdateInstallStateStore>();
+        services.AddSingleton<IAppUpdateInstallManager, AppUpdateInstallManager>();
         services.AddSingleton<IUpdateClient>(provider => ActivatorUtilities.CreateInstance<UpdateClient>(
             provider,
             new HttpClient { Timeout = TimeSpan.FromSeconds(30) },
