@@ -17,7 +17,7 @@ internal static class AppUpdateServiceHealthProbe
         {
             var response = await client.SendAsync(new VpnCommand
             {
-                Command = VpnCommandType.GetStatus,
+                Command = VpnCommandType.Status,
                 RequestedBy = "NorbeVio.UpdateHandoff.exe"
             }, cancellationToken).ConfigureAwait(false);
             return response.Success && response.Status.LastUpdatedUtc != default;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using NorbeVio.Shared.Ipc;
+using NorbeVio.Shared.Models;
 using NorbeVio.Shared.Update;
 
 namespace NorbeVio.UpdateHandoff;
@@ -69,9 +70,10 @@ internal static partial class Program
         var client = new NamedPipeVpnClient(debugCommandsEnabled: false);
         var authorized = await TryNotifyServiceAsync(
             client,
-            VpnCommandType.BeginAppUpdate,
+            VpnCommandType.PrepareAppUpdateInstallLaunch,
             authorizationId).ConfigureAwait(false);
-        if (!authorized)
+        if (authorized is not { Success: true, AppUpdateInstallation: { State: AppUpdateInstallationState.Launching } launch }
+            || !string.Equals(launch.InstallerFilePath, setupPath, StringComparison.OrdinalIgnoreCase))
         {
             lifecycleLogger.Write("failed", AuthorizationRejectedExitCode);
             await Console.Error.WriteLineAsync(
@@ -79,6 +81,7 @@ internal static partial class Program
             return AuthorizationRejectedExitCode;
         }
         lifecycleLogger.Write("handoff-accepted");
+        verifiedArtifact = verifiedArtifact with { ExpectedVersion = launch.ExpectedVersion };
 
         Process? installer = null;
         try
@@ -106,9 +109,9 @@ internal static partial class Program
             finalExitCode = installer.ExitCode;
             var notified = await TryNotifyServiceAsync(
                 client,
-                VpnCommandType.CompleteAppUpdate,
+                VpnCommandType.ReportAppUpdateInstallerExited,
                 authorizationId,
-                finalExitCode).ConfigureAwait(false);
+                finalExitCode).ConfigureAwait(false) is { Success: true } or { ErrorCode: VpnErrorCodes.AppUpdateInstallFailed };
 
             if (!notified)
             {
@@ -150,7 +153,7 @@ internal static partial class Program
         }
     }
 
-    private static async Task<bool> TryNotifyServiceAsync(
+    internal static async Task<VpnResponse?> TryNotifyServiceAsync(
         NamedPipeVpnClient client,
         VpnCommandType commandType,
         string authorizationId,
@@ -165,11 +168,11 @@ internal static partial class Program
                 AppUpdateInstallAuthorizationId = authorizationId,
                 AppUpdateInstallerExitCode = installerExitCode
             }).ConfigureAwait(false);
-            return response.Success;
+            return response;
         }
         catch (Exception ex) when (IsPipeFailure(ex))
         {
-            return false;
+            return null;
         }
     }
 
