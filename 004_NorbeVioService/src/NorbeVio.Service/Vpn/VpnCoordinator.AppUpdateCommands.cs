@@ -153,7 +153,6 @@ public sealed partial class VpnCoordinator
             switch (result.Failure)
             {
                 case AppUpdateInstallAuthorizationFailure.None:
-                    SetAppUpdateInstallation(result.Installation);
                     return CreateResponse(true, "The app update installation is authorized.") with
                     {
                         AppUpdateInstallation = result.Installation
