@@ -1,12 +1,14 @@
 // Stand-in for Windows DPAPI (CryptProtectData / CryptUnprotectData), which WindowsDataProtector
 // calls on Windows. Off Windows the Service protects its secrets with AES-GCM under a machine key kept
 // in a root-only file; the purpose string is bound to each blob as DPAPI binds its description.
+using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using NorbeVio.Service.Security;
 
 namespace NorbeVio.Stubs.WindowsHost;
 
+[UnsupportedOSPlatform("windows")]
 public sealed class DataProtectorStandIn(string keyPath) : IWindowsDataProtector
 {
     private const int NonceSize = 12;

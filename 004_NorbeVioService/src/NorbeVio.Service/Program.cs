@@ -22,7 +22,9 @@ public static class Program
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(options => options.ServiceName = "NorbeVioService");
         builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromMinutes(2));
-        builder.Services.AddOptions<NorbeVioOptions>().Bind(builder.Configuration.GetSection(NorbeVioOptions.SectionName));
+        builder.Services.AddOptions<NorbeVioOptions>()
+            .Bind(builder.Configuration.GetSection(NorbeVioOptions.SectionName))
+            .PostConfigure(options => options.DataDirectory = NorbeVioPathDefaults.NormalizeDataDirectory(options.DataDirectory));
 
         var services = builder.Services;
         services.AddSingleton(TimeProvider.System);
@@ -35,7 +37,7 @@ public static class Program
         services.AddSingleton<IWindowsDataProtector>(provider => OperatingSystem.IsWindows()
             ? new WindowsDataProtector()
             : new DataProtectorStandIn(Path.Combine(
-                NorbeVioPathDefaults.NormalizeDataDirectory(provider.GetRequiredService<IOptions<NorbeVioOptions>>().Value.DataDirectory),
+                provider.GetRequiredService<IOptions<NorbeVioOptions>>().Value.DataDirectory,
                 "data-protector-stand-in.key")));
         services.AddSingleton<IWireGuardKeyPairGenerator, WireGuardKeyPairGenerator>();
         services.AddSingleton<IDeviceIdentity, DeviceIdentity>();

@@ -80,9 +80,9 @@ public sealed partial class VpnCoordinator
                 return CreateResponse(true, update.State == AppUpdateState.Downloading ? "The update is downloading." : "The update is ready to install.");
             }
 
-            var downloading = BuildCandidateUpdate(candidate, currentId, AppUpdateState.Downloading);
+            var downloading = BuildCandidateUpdate(candidate, candidateId, AppUpdateState.Downloading);
             SetAppUpdate(downloading);
-            SetAppUpdateDownloadTask(DownloadAppUpdateInBackgroundAsync(candidate, currentId));
+            SetAppUpdateDownloadTask(DownloadAppUpdateInBackgroundAsync(candidate, candidateId));
             return CreateResponse(true, $"Downloading update {candidate.Version}.", appUpdate: downloading);
         }
         finally
@@ -148,7 +148,7 @@ public sealed partial class VpnCoordinator
             }
 
             var result = await _appUpdateInstallManager
-                .AuthorizeAsync(candidate, currentId, update.DownloadedFilePath, cancellationToken)
+                .AuthorizeAsync(candidate, candidateId, update.DownloadedFilePath, cancellationToken)
                 .ConfigureAwait(false);
             switch (result.Failure)
             {
@@ -163,7 +163,7 @@ public sealed partial class VpnCoordinator
                     ClearAppUpdateCandidate(AppUpdateInfo.UpToDate(result.InstalledVersion, candidate.Version));
                     return CreateResponse(false, "This update is no longer newer than the installed version.", VpnErrorCodes.AppUpdateCandidateStale);
                 case AppUpdateInstallAuthorizationFailure.VerificationFailed:
-                    var failed = BuildCandidateUpdate(candidate, currentId, AppUpdateState.VerificationFailed, authenticityState: result.AuthenticityState);
+                    var failed = BuildCandidateUpdate(candidate, candidateId, AppUpdateState.VerificationFailed, authenticityState: result.AuthenticityState);
                     SetAppUpdate(failed);
                     return CreateResponse(false, "The downloaded update changed and will not be installed.", VpnErrorCodes.AppUpdateInstallVerificationFailed, appUpdate: failed);
                 default:
