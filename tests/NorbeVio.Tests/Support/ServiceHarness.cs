@@ -45,6 +45,8 @@ public sealed class ServiceHarness : IAsyncDisposable
 
     public static async Task<ServiceHarness> StartAsync(bool startService = true)
     {
+        // Many hosts start in one test process; file watchers on their settings would use up inotify instances.
+        Environment.SetEnvironmentVariable("DOTNET_hostBuilder__reloadConfigOnChange", "false");
         ControlPlaneStandIn controlPlane;
         for (var attempt = 0; ; attempt++)
         {
