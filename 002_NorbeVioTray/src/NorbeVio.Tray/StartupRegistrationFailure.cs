@@ -5,8 +5,8 @@ internal enum StartupRegistrationFailure
     None,
     InstalledTrayMissing,
     RequiresInstalledTray,
-    ReadFailed,
+    ObservationFailed,
     WriteFailed,
     DeleteFailed,
-    VerificationFailed
+    ValidationFailed
 }

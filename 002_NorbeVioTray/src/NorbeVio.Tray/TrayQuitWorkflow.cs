@@ -135,7 +135,7 @@ internal sealed class TrayQuitWorkflow
             VpnConnectionState.Connected => TrayResources.Get("QuitStillConnected"),
             VpnConnectionState.Connecting => TrayResources.Get("QuitStillConnecting"),
             VpnConnectionState.Disconnecting => TrayResources.Get("QuitStillDisconnecting"),
-            VpnConnectionState.Faulted => TrayResources.Get("QuitFaulted"),
+            VpnConnectionState.Error => TrayResources.Get("QuitFaulted"),
             _ => TrayResources.Get("QuitNotDisconnected"),
         };
 }

@@ -14,12 +14,12 @@ internal static class TrayResponsePresentation
 
         return command switch
         {
-            VpnCommandType.CheckForUpdates or VpnCommandType.GetAppUpdateStatus => GetAppUpdateMessage(response.AppUpdate),
+            VpnCommandType.CheckForAppUpdate => GetAppUpdateMessage(response.AppUpdate),
             VpnCommandType.DownloadAppUpdate => TrayResources.Get("ResponseUpdateElevationRequested"),
             VpnCommandType.InstallAppUpdate => TrayResources.Get("ResponseUpdateInstallationStarting"),
-            VpnCommandType.DeclineAppUpdateInstallElevation => TrayResources.Get("ResponseUpdateUacCanceled"),
-            VpnCommandType.InstallPreparedAppUpdate or VpnCommandType.CompleteAppUpdateInstall => TrayResources.Get("ErrorUpdateInstallationFailed"),
-            VpnCommandType.LoadCachedServers or VpnCommandType.RefreshServers =>
+            VpnCommandType.ReleaseAppUpdateInstall => TrayResources.Get("ResponseUpdateUacCanceled"),
+            VpnCommandType.ReportAppUpdateInstallerExited => TrayResources.Get("ErrorUpdateInstallationFailed"),
+            VpnCommandType.ListServers or VpnCommandType.UpdateServers =>
                 TrayResources.Format(
                     response.Servers.Count == 1 ? "ResponseServerUpdated" : "ResponseServersUpdated",
                     response.Servers.Count),
@@ -30,8 +30,8 @@ internal static class TrayResponsePresentation
             VpnCommandType.RegisterDevice => TrayResources.Get("ResponseDeviceRegistered"),
             VpnCommandType.Login => GetLoginMessage(response.Account ?? response.Status.Account),
             VpnCommandType.Logout => TrayResources.Get("ResponseLoggedOut"),
-            VpnCommandType.ProvisionConfig => TrayResources.Get("ResponseVpnProfileReady"),
-            VpnCommandType.RevokeLocalDevice => TrayResources.Get("ResponseDeviceRevoked"),
+            VpnCommandType.ProvisionVpnProfile => TrayResources.Get("ResponseVpnProfileReady"),
+            VpnCommandType.RevokeDevice => TrayResources.Get("ResponseDeviceRevoked"),
             _ => TrayStatusPresentation.GetDisplayMessage(response.Status)
         };
     }
@@ -147,13 +147,13 @@ internal static class TrayResponsePresentation
             AppUpdateState.RequiredUpdateAvailable => TrayResources.Format("ResponseRequiredUpdateAvailable", update.LatestVersion),
             AppUpdateState.Downloading => TrayResources.Format("ResponseUpdateDownloading", update.LatestVersion),
             AppUpdateState.ReadyToInstall => TrayResources.Format(
-                update.AuthenticityState == AppUpdateAuthenticityState.DownloadedClosedBeta
+                update.AuthenticityState == AppUpdateAuthenticityState.NotRequired
                     ? "ResponseUpdateReadyClosedBeta"
                     : "ResponseUpdateReady",
                 update.LatestVersion),
             AppUpdateState.CheckFailed => TrayResources.Get("ErrorUpdateCheckFailed"),
             AppUpdateState.DownloadFailed => TrayResources.Get("ErrorUpdateDownloadFailed"),
-            AppUpdateState.AuthenticityFailed => TrayResources.Get("ErrorUpdateAuthenticityFailed"),
+            AppUpdateState.VerificationFailed => TrayResources.Get("ErrorUpdateAuthenticityFailed"),
             _ => TrayResources.Get("ResponseUpdateStatusUnknown")
         };
     }
@@ -163,7 +163,7 @@ internal static class TrayResponsePresentation
         return account.State switch
         {
             AccountConnectionState.SubscriptionInactive => TrayResources.Get("ResponseLoginSubscriptionInactive"),
-            AccountConnectionState.Ready => TrayResources.Get("ResponseLoginVpnReady"),
+            AccountConnectionState.Connected => TrayResources.Get("ResponseLoginVpnReady"),
             AccountConnectionState.ProvisioningFailed => TrayResources.Get("ErrorProvisioningFailed"),
             _ => TrayResources.Get("ResponseLoggedIn")
         };

@@ -3,13 +3,14 @@ namespace NorbeVio.Tray;
 internal enum TrayUpdateAttentionLevel
 {
     None,
-    Optional,
+    Available,
     Required
 }
 
 internal enum TrayUpdateObservationSource
 {
     Background,
+    BackgroundCandidate,
     Manual
 }
 

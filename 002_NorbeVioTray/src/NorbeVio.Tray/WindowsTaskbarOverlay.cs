@@ -25,7 +25,7 @@ internal static class TaskbarOverlayPresentation
             VpnConnectionState.Disconnected => TaskbarOverlayState.Disconnected,
             VpnConnectionState.Connecting => TaskbarOverlayState.Connecting,
             VpnConnectionState.Disconnecting => TaskbarOverlayState.Disconnecting,
-            VpnConnectionState.Faulted => TaskbarOverlayState.Faulted,
+            VpnConnectionState.Error => TaskbarOverlayState.Faulted,
             _ => TaskbarOverlayState.None
         };
     }
@@ -38,8 +38,6 @@ internal static class TaskbarOverlayPresentation
         {
             VpnCommandType.Connect => TaskbarOverlayState.Connecting,
             VpnCommandType.Disconnect => TaskbarOverlayState.Disconnecting,
-            VpnCommandType.Reconnect when currentState == VpnConnectionState.Connected => TaskbarOverlayState.Disconnecting,
-            VpnCommandType.ConnectUsingStoredProfile when currentState == VpnConnectionState.Connected => TaskbarOverlayState.Disconnecting,
             _ => FromConnectionState(currentState)
         };
     }

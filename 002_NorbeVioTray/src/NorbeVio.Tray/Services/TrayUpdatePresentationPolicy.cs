@@ -26,13 +26,11 @@ internal sealed class TrayUpdatePresentationPolicy
 
         return state switch
         {
-            AppUpdateState.None or AppUpdateState.Error => NoChange(),
-            AppUpdateState.Current => HideAndReset(),
-            AppUpdateState.Available or AppUpdateState.UpdateRequired => ObserveBackgroundCandidate(update, state),
+            AppUpdateState.Unknown or AppUpdateState.CheckFailed => NoChange(),
+            AppUpdateState.UpToDate => HideAndReset(),
+            AppUpdateState.UpdateAvailable or AppUpdateState.RequiredUpdateAvailable => ObserveBackgroundCandidate(update, state),
             AppUpdateState.Downloading or
-            AppUpdateState.Verifying or
-            AppUpdateState.Preparing or
-            AppUpdateState.Installing => ObserveBackgroundProgress(update, state),
+            AppUpdateState.ReadyToInstall => ObserveBackgroundProgress(update, state),
             _ => HideAndReset()
         };
     }
@@ -42,7 +40,7 @@ internal sealed class TrayUpdatePresentationPolicy
         ArgumentNullException.ThrowIfNull(update);
 
         var state = update.GetEffectiveState();
-        if ((state is not AppUpdateState.Available and not AppUpdateState.Preparing) || update.Mandatory)
+        if ((state is not AppUpdateState.UpdateAvailable and not AppUpdateState.ReadyToInstall) || update.Mandatory)
         {
             throw new InvalidOperationException("Only an optional app update can be deferred before installation.");
         }
@@ -76,7 +74,7 @@ internal sealed class TrayUpdatePresentationPolicy
             // optional candidate.
             _deferredCandidates.Remove(candidateKey);
         }
-        else if (state is AppUpdateState.Current)
+        else if (state is AppUpdateState.UpToDate)
         {
             ResetCandidateLifecycle();
         }
@@ -219,7 +217,7 @@ internal sealed class TrayUpdatePresentationPolicy
 
     private static bool IsRequired(AppUpdateInfo update, AppUpdateState state)
     {
-        return state == AppUpdateState.UpdateRequired || update.Mandatory;
+        return state == AppUpdateState.RequiredUpdateAvailable || update.Mandatory;
     }
 
     private static string GetRequiredCandidateId(AppUpdateInfo update)

@@ -50,7 +50,7 @@ internal static class TrayUpdateWorkflow
     {
         ArgumentNullException.ThrowIfNull(update);
 
-        if (update.GetEffectiveState() != AppUpdateState.Preparing || !update.HasAcceptedAuthenticity())
+        if (update.GetEffectiveState() != AppUpdateState.ReadyToInstall || !update.HasAcceptedAuthenticity())
         {
             throw new InvalidOperationException("The Service-owned app update is not ready to install.");
         }
@@ -70,10 +70,10 @@ internal static class TrayUpdateWorkflow
         int? installerExitCode = null)
     {
         if (commandType is not (
-            VpnCommandType.AcknowledgeAppUpdateInstallerHandoff or
-            VpnCommandType.ReportAppUpdateInstallerExit or
-            VpnCommandType.ReportAppUpdateInstallerStart or
-            VpnCommandType.ReportAppUpdateInstallerFailed))
+            VpnCommandType.ConfirmAppUpdateInstallStarted or
+            VpnCommandType.ReportAppUpdateInstallerExited or
+            VpnCommandType.ReleaseAppUpdateInstall or
+            VpnCommandType.ReleaseAppUpdateInstallLaunchFailure))
         {
             throw new ArgumentOutOfRangeException(nameof(commandType), commandType, "Unsupported install lifecycle command.");
         }
@@ -88,7 +88,7 @@ internal static class TrayUpdateWorkflow
             Command = commandType,
             RequestedBy = requestedBy,
             AppUpdateInstallAuthorizationId = authorizationId.Trim(),
-            AppUpdateInstallerExitCode = commandType == VpnCommandType.ReportAppUpdateInstallerExit
+            AppUpdateInstallerExitCode = commandType == VpnCommandType.ReportAppUpdateInstallerExited
                 ? installerExitCode
                 : null
         };

@@ -16,7 +16,7 @@ internal static class TrayVisualPresentation
     {
         ArgumentNullException.ThrowIfNull(status);
 
-        var isAuthenticated = status.Account.State != AccountAuthoritativeState.SignedOut;
+        var isAuthenticated = status.Account.State != AccountConnectionState.LoggedOut;
         var accessRevoked = TrayStatusPresentation.IsAccessRevoked(status);
         var state = ResolveState(status.State, isAuthenticated, accessRevoked, isBusy);
         var stateResourceKey = !isAuthenticated && status.State != VpnConnectionState.Connected
@@ -89,8 +89,8 @@ internal static class TrayVisualPresentation
             VpnConnectionState.Connected => "StateProtected",
             VpnConnectionState.Connecting => "StateConnecting",
             VpnConnectionState.Disconnecting => "StateDisconnecting",
-            VpnConnectionState.NeedsAttention => "StateNeedsAttention",
-            VpnConnectionState.Unknown => "StateUnknown",
+            VpnConnectionState.Error => "StateNeedsAttention",
+            VpnConnectionState.Idle => "StateUnknown",
             _ => "StateDisconnected"
         };
     }

@@ -29,7 +29,7 @@ internal static class TrayConnectPolicy
             return false;
         }
 
-        return supportState is not (AppVersionSupportState.UpdateRequired or AppVersionSupportState.Indeterminate) &&
+        return supportState is not (AppVersionSupportState.Unsupported or AppVersionSupportState.Stale) &&
                (hasServer || canRecoverPersistedIdentity);
     }
 
@@ -50,8 +50,8 @@ internal static class TrayConnectPolicy
 
         return supportState switch
         {
-            AppVersionSupportState.UpdateRequired => "DetailUpdateRequired",
-            AppVersionSupportState.Indeterminate => "DetailSupportPolicyStale",
+            AppVersionSupportState.Unsupported => "DetailUpdateRequired",
+            AppVersionSupportState.Stale => "DetailSupportPolicyStale",
             _ => null
         };
     }

@@ -22,5 +22,5 @@ internal interface IAppUpdateProcessStarter
 
 internal interface IAppUpdateInstallerLauncher
 {
-    AppUpdateInstallerLaunchResult Launch(string authorizationId);
+    AppUpdateInstallerLaunchResult Launch(string authorizationId, string setupPath);
 }

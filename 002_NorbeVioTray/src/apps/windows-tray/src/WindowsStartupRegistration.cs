@@ -3,20 +3,6 @@ namespace NorbeVio.Tray;
 using Microsoft.Win32;
 using System.Linq;
 
-internal enum StartupRegistrationStateKind
-{
-    EnabledCorrect = 0,
-    Missing = 1,
-    Stale = 2,
-    Failed = 3,
-}
-
-internal enum StartupRegistrationValueKind
-{
-    String = 0,
-    Other = 1,
-}
-
 internal sealed record StartupRegistrationValue(
     string Command,
     StartupRegistrationValueKind Kind);

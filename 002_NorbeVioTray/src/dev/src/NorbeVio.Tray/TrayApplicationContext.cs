@@ -341,7 +341,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _showUpdateDeferredFeedback = false;
         _updateFeedbackErrorCode = null;
         _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
-        await ExecuteAsync(VpnCommandType.CheckAppUpdate);
+        await ExecuteAsync(VpnCommandType.CheckForAppUpdate);
     }
 
     private async void OnMainFormDownloadUpdateRequested(object? sender, EventArgs e)
@@ -389,7 +389,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             var command = TrayUpdateWorkflow.CreateInstallCommand(_lastAppUpdate, Environment.UserName);
             _logger.Info("Requesting installation authorization for the current Service-owned app update candidate.");
             var authorization = await _client.SendAsync(command);
-            ApplyResponse(authorization, VpnCommandType.AuthorizeAppUpdateInstall);
+            ApplyResponse(authorization, VpnCommandType.InstallAppUpdate);
             if (!authorization.Success)
             {
                 return;
@@ -406,7 +406,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 if (!string.IsNullOrWhiteSpace(installation?.AuthorizationId))
                 {
                     await SendInstallLifecycleAsync(
-                        VpnCommandType.FailAppUpdateInstall,
+                        VpnCommandType.ReleaseAppUpdateInstallLaunchFailure,
                         installation!.AuthorizationId);
                 }
 
@@ -416,11 +416,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
             }
 
             _logger.Info("Launching the fixed Cyrafen app update handoff helper through Windows UAC.");
-            var launch = _appUpdateInstallerLauncher.Launch(installation.AuthorizationId);
+            var launch = _appUpdateInstallerLauncher.Launch(installation.AuthorizationId, _lastAppUpdate.DownloadedFilePath!);
             if (launch.Disposition == AppUpdateInstallerLaunchDisposition.UacCanceled)
             {
                 await SendInstallLifecycleAsync(
-                    VpnCommandType.CancelAppUpdateInstall,
+                    VpnCommandType.ReleaseAppUpdateInstall,
                     installation.AuthorizationId);
                 _installationFeedbackState = null;
                 _updateFeedbackErrorCode = "app_update_uac_canceled";
@@ -434,7 +434,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             {
                 _logger.Error("The Service-authorized app update installer could not be launched.", launch.Failure);
                 await SendInstallLifecycleAsync(
-                    VpnCommandType.FailAppUpdateInstall,
+                    VpnCommandType.ReleaseAppUpdateInstallLaunchFailure,
                     installation.AuthorizationId);
                 _installationFeedbackState = AppUpdateInstallationState.Failed;
                 _updateFeedbackErrorCode = "app_update_install_launch_failed";
@@ -447,7 +447,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             _activeInstallerProcess = launch.Process;
             _activeInstallAuthorizationId = installation.AuthorizationId;
             _activeInstallerProcess.Exited += OnActiveInstallerProcessExited;
-            _installationFeedbackState = AppUpdateInstallationState.InstallerStarted;
+            _installationFeedbackState = AppUpdateInstallationState.Starting;
             _updateFeedbackErrorCode = null;
             _keepUpdateFeedbackVisible = true;
             _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
@@ -557,7 +557,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             var result = await _quitWorkflow.PrepareAsync(ConfirmConnectedQuit).ConfigureAwait(true);
             if (result.Response is not null)
             {
-                ApplyResponse(result.Response, VpnCommandType.PrepareForQuit);
+                ApplyResponse(result.Response, VpnCommandType.ApplicationQuit);
             }
 
             if (result.Disposition == TrayQuitDisposition.Canceled)
@@ -704,8 +704,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private void ShowStartupRegistrationFailure(StartupRegistrationFailure failure)
     {
-        var resourceKey = failure is StartupRegistrationFailure.InstalledAssetsUnavailable or
-            StartupRegistrationFailure.UnsafeExecutablePath
+        var resourceKey = failure is StartupRegistrationFailure.InstalledTrayMissing or
+            StartupRegistrationFailure.RequiresInstalledTray
                 ? "SettingsStartWithWindowsRequiresInstalledTray"
                 : "SettingsStartWithWindowsUpdateFailed";
         MessageBox.Show(
@@ -772,7 +772,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         DisposeActiveInstallerProcess();
         _activeInstallAuthorizationId = null;
         _logger.Error("The app update installer exited while the old Tray was still running.");
-        await SendInstallLifecycleAsync(VpnCommandType.ObserveAppUpdateInstall, authorizationId);
+        await SendInstallLifecycleAsync(VpnCommandType.ReportAppUpdateInstallerExited, authorizationId);
         _installationFeedbackState = AppUpdateInstallationState.Failed;
         _updateFeedbackErrorCode = "app_update_install_failed";
         _keepUpdateFeedbackVisible = true;
@@ -816,7 +816,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             return await ExecuteMutationCommandAsync(command, serverId).ConfigureAwait(true);
         }
 
-        if (command.Command is not VpnCommandType.CheckAppUpdate and not VpnCommandType.DownloadAppUpdate)
+        if (command.Command is not VpnCommandType.CheckForAppUpdate and not VpnCommandType.DownloadAppUpdate)
         {
             _keepUpdateFeedbackVisible = false;
             _showUpdateDeferredFeedback = false;
@@ -1049,7 +1049,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             _logger.Info($"Requesting debounced background app update check. Source={requestedBy}.");
             var response = await _client.SendAsync(new VpnCommand
             {
-                Command = VpnCommandType.CheckAppUpdate,
+                Command = VpnCommandType.CheckForAppUpdate,
                 RequestedBy = requestedBy
             });
 
@@ -1174,7 +1174,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             ObserveAppUpdate(
                 response.AppUpdate,
-                command is VpnCommandType.CheckAppUpdate or VpnCommandType.DownloadAppUpdate
+                command is VpnCommandType.CheckForAppUpdate or VpnCommandType.DownloadAppUpdate
                     ? TrayUpdateObservationSource.Manual
                     : TrayUpdateObservationSource.BackgroundCandidate);
         }
@@ -1185,7 +1185,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             ObserveAppUpdateInstallation(response.AppUpdateInstallation);
         }
 
-        if (command is VpnCommandType.CheckAppUpdate or VpnCommandType.DownloadAppUpdate)
+        if (command is VpnCommandType.CheckForAppUpdate or VpnCommandType.DownloadAppUpdate)
         {
             _keepUpdateFeedbackVisible = true;
             _showUpdateDeferredFeedback = false;
@@ -1261,7 +1261,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             return installationState switch
             {
-                AppUpdateInstallationState.InstallerStarted => TrayResources.Get("ResponseUpdateInstallationStarting"),
+                AppUpdateInstallationState.Starting => TrayResources.Get("ResponseUpdateInstallationStarting"),
                 AppUpdateInstallationState.Succeeded => TrayResources.Get("ResponseUpdateInstallationSucceeded"),
                 AppUpdateInstallationState.Failed => TrayResources.Get("ErrorUpdateInstallationFailed"),
                 _ => TrayResources.Get("ErrorGeneric")
@@ -1276,7 +1276,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
 
         return _lastPresentationCommand is { } command &&
-               command is not VpnCommandType.CheckAppUpdate and not VpnCommandType.DownloadAppUpdate &&
+               command is not VpnCommandType.CheckForAppUpdate and not VpnCommandType.DownloadAppUpdate &&
                _lastPresentationResponse is { } response
             ? TrayResponsePresentation.GetDisplayMessage(command, response)
             : TrayStatusPresentation.GetDisplayMessage(_lastStatus);
@@ -1312,7 +1312,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var previousState = _lastAppUpdate.GetEffectiveState();
 
         if (source == TrayUpdateObservationSource.BackgroundCandidate &&
-            update.GetEffectiveState() == AppUpdateState.Available)
+            update.GetEffectiveState() == AppUpdateState.UpdateAvailable)
         {
             return;
         }
