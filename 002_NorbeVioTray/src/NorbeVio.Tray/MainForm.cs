@@ -179,7 +179,7 @@ internal sealed class MainForm : Form
         }
 
         _stateLabel.Text = TrayResources.Get(visual.StateResourceKey);
-        _connectButton.Caption = TrayResources.Get(visual.ConnectCaptionResourceKey);
+        _connectButton.Text = TrayResources.Get(visual.ConnectCaptionResourceKey);
         _connectButton.Enabled = TrayConnectPolicy.CanToggle(
             status.State,
             status.Account,
@@ -529,8 +529,6 @@ internal sealed class MainForm : Form
             Cursor = Cursors.Hand;
         }
 
-        public string Caption { get; set; } = string.Empty;
-
         protected override void OnMouseEnter(EventArgs e) { _hovered = true; Invalidate(); base.OnMouseEnter(e); }
 
         protected override void OnMouseLeave(EventArgs e) { _hovered = _pressed = false; Invalidate(); base.OnMouseLeave(e); }
@@ -570,7 +568,7 @@ internal sealed class MainForm : Form
                 graphics.DrawEllipse(innerRing, geometry.InnerBounds);
             }
 
-            var caption = string.Join(Environment.NewLine, TrayDpiLayout.SplitCaption(Caption));
+            var caption = string.Join(Environment.NewLine, TrayDpiLayout.SplitCaption(Text));
             using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var measureFont = new Font(Font.FontFamily, 18F, FontStyle.Bold);
             var pointSize = TrayDpiLayout.GetFittedPointSize(
