@@ -38,7 +38,7 @@ public sealed class TrayUpdateTests
             Assert.Equal(TrayResources.Format("ResponseUpdateAvailable", "2.0.0"), tray.Field<Label>("_updateMessage").Text);
 
             tray.Raise("LaterUpdateRequested", EventArgs.Empty);
-            Assert.True(tray.Shown("_viewButton") && !tray.Shown("_downloadButton"));
+            Assert.True(tray.Shown("_viewButton") && !tray.Shown("_downloadButton") && !tray.Shown("_updateMessage"));
             Assert.Equal(TrayResources.Format("ResponseUpdateDeferred", "2.0.0"), tray.Message);
 
             tray.Raise("ViewUpdateRequested", EventArgs.Empty);

@@ -235,6 +235,9 @@ internal sealed class MainForm : Form
         SetShown(!isDeferred && state == AppUpdateState.ReadyToInstall && update.HasAcceptedAuthenticity(), _installButton);
         SetShown(!isDeferred && !update.Mandatory && state is AppUpdateState.UpdateAvailable or AppUpdateState.ReadyToInstall, _laterButton);
         SetShown(isDeferred, _viewButton);
+        // Put off: the card itself is hidden and only its View button stays.
+        SetShown(!isDeferred, _updateTitle, _updateMessage);
+        _updateCard.BackColor = isDeferred ? TrayVisualStyle.Background : TrayVisualStyle.Surface;
         foreach (var button in new[] { _downloadButton, _installButton, _laterButton, _viewButton, _checkForUpdatesButton })
         {
             button.Enabled = !isBusy;
@@ -359,6 +362,11 @@ internal sealed class MainForm : Form
 
     private void PaintCardBorder(Graphics graphics)
     {
+        if (_isUpdateDeferred)
+        {
+            return;
+        }
+
         var color = TrayVisualStyle.Border;
         if (_attention != TrayUpdateAttentionLevel.None)
         {
@@ -398,14 +406,15 @@ internal sealed class MainForm : Form
         y = PlaceTwoColumns(_serverBox, _updateServersButton, x, y, width, rowHeight);
         if (!_hidden.Contains(_updateCard))
         {
-            var padX = S(TrayVisualStyle.CardPaddingHorizontal);
-            var padY = S(TrayVisualStyle.CardPaddingVertical);
+            var padX = _isUpdateDeferred ? 0 : S(TrayVisualStyle.CardPaddingHorizontal);
+            var padY = _isUpdateDeferred ? 0 : S(TrayVisualStyle.CardPaddingVertical);
             var inner = width - padX * 2;
             var cardY = Place(_updateTitle, padX, padY, inner, S(24));
             cardY = Place(_updateMessage, padX, cardY, inner, S(44), S(6));
             cardY = PlaceTwoColumns(_hidden.Contains(_downloadButton) ? _installButton : _downloadButton, _laterButton, padX, cardY, inner, rowHeight);
             cardY = Place(_viewButton, padX, cardY, inner, rowHeight, S(Gap));
             _updateCard.Bounds = new Rectangle(x, y, width, cardY + padY - S(Gap));
+            _updateCard.Invalidate();
             y += _updateCard.Height + S(Gap);
         }
 
@@ -568,9 +577,11 @@ internal sealed class MainForm : Form
                 graphics.DrawEllipse(innerRing, geometry.InnerBounds);
             }
 
-            var caption = string.Join(Environment.NewLine, TrayDpiLayout.SplitCaption(Text));
             using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var measureFont = new Font(Font.FontFamily, 18F, FontStyle.Bold);
+            var caption = graphics.MeasureString(Text, measureFont).Width <= geometry.CaptionBounds.Width
+                ? Text
+                : string.Join(Environment.NewLine, TrayDpiLayout.SplitCaption(Text));
             var pointSize = TrayDpiLayout.GetFittedPointSize(
                 18F,
                 TrayDpiLayout.GetDpiAdjustedMinimumPointSize(9F, dpi),
