@@ -577,9 +577,11 @@ internal sealed class MainForm : Form
                 graphics.DrawEllipse(innerRing, geometry.InnerBounds);
             }
 
-            using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var format = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var measureFont = new Font(Font.FontFamily, 18F, FontStyle.Bold);
-            var caption = graphics.MeasureString(Text, measureFont).Width <= geometry.CaptionBounds.Width
+            // One line while it stays readable when shrunk to fit; otherwise two balanced lines.
+            var caption = TrayDpiLayout.GetFittedPointSize(
+                    18F, 1F, graphics.MeasureString(Text, measureFont).Width, geometry.CaptionBounds.Width) >= 12F
                 ? Text
                 : string.Join(Environment.NewLine, TrayDpiLayout.SplitCaption(Text));
             var pointSize = TrayDpiLayout.GetFittedPointSize(
