@@ -59,7 +59,11 @@ public sealed partial class VpnCoordinator
         }
     }
 
-    private async Task<VpnResponse> DownloadAppUpdateAsync(string? candidateId, CancellationToken cancellationToken)
+    /// <summary>Runs an app update command on the candidate the client names, when it is still the current one.</summary>
+    private async Task<VpnResponse> WithCurrentCandidateAsync(
+        string? candidateId,
+        Func<AppUpdateInfo, AppUpdateCandidate, string, Task<VpnResponse>> command,
+        CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(candidateId))
         {
@@ -70,26 +74,29 @@ public sealed partial class VpnCoordinator
         try
         {
             var (update, candidate, currentId) = GetAppUpdateCandidateSnapshot();
-            if (candidate is null || !string.Equals(currentId, candidateId, StringComparison.Ordinal))
-            {
-                return CreateResponse(false, "The app update changed. Check for updates again.", VpnErrorCodes.AppUpdateCandidateStale);
-            }
-
-            if (update.State is AppUpdateState.Downloading or AppUpdateState.ReadyToInstall)
-            {
-                return CreateResponse(true, update.State == AppUpdateState.Downloading ? "The update is downloading." : "The update is ready to install.");
-            }
-
-            var downloading = BuildCandidateUpdate(candidate, candidateId, AppUpdateState.Downloading);
-            SetAppUpdate(downloading);
-            SetAppUpdateDownloadTask(DownloadAppUpdateInBackgroundAsync(candidate, candidateId));
-            return CreateResponse(true, $"Downloading update {candidate.Version}.", appUpdate: downloading);
+            return candidate is null || !string.Equals(currentId, candidateId, StringComparison.Ordinal)
+                ? CreateResponse(false, "The app update changed. Check for updates again.", VpnErrorCodes.AppUpdateCandidateStale)
+                : await command(update, candidate, candidateId).ConfigureAwait(false);
         }
         finally
         {
             _appUpdateLock.Release();
         }
     }
+
+    private Task<VpnResponse> DownloadAppUpdateAsync(string? candidateId, CancellationToken cancellationToken) =>
+        WithCurrentCandidateAsync(candidateId, (update, candidate, id) =>
+        {
+            if (update.State is AppUpdateState.Downloading or AppUpdateState.ReadyToInstall)
+            {
+                return Task.FromResult(CreateResponse(true, update.State == AppUpdateState.Downloading ? "The update is downloading." : "The update is ready to install."));
+            }
+
+            var downloading = BuildCandidateUpdate(candidate, id, AppUpdateState.Downloading);
+            SetAppUpdate(downloading);
+            SetAppUpdateDownloadTask(DownloadAppUpdateInBackgroundAsync(candidate, id));
+            return Task.FromResult(CreateResponse(true, $"Downloading update {candidate.Version}.", appUpdate: downloading));
+        }, cancellationToken);
 
     private async Task DownloadAppUpdateInBackgroundAsync(AppUpdateCandidate candidate, string candidateId)
     {
@@ -121,22 +128,9 @@ public sealed partial class VpnCoordinator
         }
     }
 
-    private async Task<VpnResponse> InstallAppUpdateAsync(string? candidateId, CancellationToken cancellationToken)
-    {
-        if (string.IsNullOrWhiteSpace(candidateId))
+    private Task<VpnResponse> InstallAppUpdateAsync(string? candidateId, CancellationToken cancellationToken) =>
+        WithCurrentCandidateAsync(candidateId, async (update, candidate, id) =>
         {
-            return CreateResponse(false, "No app update is selected.", VpnErrorCodes.AppUpdateCandidateRequired);
-        }
-
-        await _appUpdateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var (update, candidate, currentId) = GetAppUpdateCandidateSnapshot();
-            if (candidate is null || !string.Equals(currentId, candidateId, StringComparison.Ordinal))
-            {
-                return CreateResponse(false, "The app update changed. Check for updates again.", VpnErrorCodes.AppUpdateCandidateStale);
-            }
-
             if (update.State != AppUpdateState.ReadyToInstall || string.IsNullOrWhiteSpace(update.DownloadedFilePath))
             {
                 return CreateResponse(false, "The app update is not ready to install.", VpnErrorCodes.AppUpdateNotReady);
@@ -148,7 +142,7 @@ public sealed partial class VpnCoordinator
             }
 
             var result = await _appUpdateInstallManager
-                .AuthorizeAsync(candidate, candidateId, update.DownloadedFilePath, cancellationToken)
+                .AuthorizeAsync(candidate, id, update.DownloadedFilePath, cancellationToken)
                 .ConfigureAwait(false);
             switch (result.Failure)
             {
@@ -163,18 +157,13 @@ public sealed partial class VpnCoordinator
                     ClearAppUpdateCandidate(AppUpdateInfo.UpToDate(result.InstalledVersion, candidate.Version));
                     return CreateResponse(false, "This update is no longer newer than the installed version.", VpnErrorCodes.AppUpdateCandidateStale);
                 case AppUpdateInstallAuthorizationFailure.VerificationFailed:
-                    var failed = BuildCandidateUpdate(candidate, candidateId, AppUpdateState.VerificationFailed, authenticityState: result.AuthenticityState);
+                    var failed = BuildCandidateUpdate(candidate, id, AppUpdateState.VerificationFailed, authenticityState: result.AuthenticityState);
                     SetAppUpdate(failed);
                     return CreateResponse(false, "The downloaded update changed and will not be installed.", VpnErrorCodes.AppUpdateInstallVerificationFailed, appUpdate: failed);
                 default:
                     return CreateResponse(false, "The app update installation could not be authorized.", VpnErrorCodes.AppUpdateInstallAuthorizationFailed);
             }
-        }
-        finally
-        {
-            _appUpdateLock.Release();
-        }
-    }
+        }, cancellationToken);
 
     private async Task<VpnResponse> ConfirmAppUpdateInstallStartedAsync(string? authorizationId, CancellationToken cancellationToken)
     {
