@@ -499,9 +499,6 @@ public sealed partial class VpnCoordinator
             await _selectedServerStore.SaveAsync(selected.Id, cancellationToken).ConfigureAwait(false);
         }
 
-        if (selected is not null && ShouldSynchronizeSelectedServer(selected))
-        {
-            _wireGuardRuntimeState.SetSelectedServer(selected);
-        }
+        _wireGuardRuntimeState.SetSelectedServer(selected);
     }
 }
