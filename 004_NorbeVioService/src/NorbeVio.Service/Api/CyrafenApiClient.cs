@@ -415,7 +415,7 @@ public sealed class CyrafenApiClient : ICyrafenApiClient
         return value;
     }
 
-    private static ApiTokenRecord ToTokenRecord(ApiAuthResponse auth)
+    internal static ApiTokenRecord ToTokenRecord(ApiAuthResponse auth)
     {
         return new ApiTokenRecord
         {

@@ -37,17 +37,7 @@ public sealed partial class VpnCoordinator
             var previousOwner = _account.UserId ?? _identity?.OwnerUserId;
             try
             {
-                await _apiTokenStore.SaveAsync(
-                    new ApiTokenRecord
-                    {
-                        AccessToken = session.AccessToken,
-                        ExpiresAt = session.ExpiresAt,
-                        RefreshToken = session.RefreshToken,
-                        RefreshExpiresAt = session.RefreshExpiresAt,
-                        UserId = session.User.Id,
-                        Email = session.User.Email
-                    },
-                    cancellationToken).ConfigureAwait(false);
+                await _apiTokenStore.SaveAsync(CyrafenApiClient.ToTokenRecord(session), cancellationToken).ConfigureAwait(false);
                 if (previousOwner is not null && !SameUser(previousOwner, session.User.Id))
                 {
                     await _deviceIdentity.ClearAsync(cancellationToken).ConfigureAwait(false);
