@@ -41,7 +41,7 @@ public sealed class TrayPartsTests
 
     [Theory]
     [InlineData("/opt/NorbeVio/NorbeVio.Tray.exe", false, (int)StartupRegistrationFailure.RequiresInstalledTray)]
-    [InlineData("/opt/NorbeVio/NorbeVio.Tray.exe", true, (int)StartupRegistrationFailure.InstalledTrayMissing)]
+    [InlineData("/opt/NorbeVio/NorbeVio.Tray.exe", true, (int)StartupRegistrationFailure.ObservationFailed)]
     public void Start_with_windows_is_refused_outside_the_installed_tray_and_the_saved_value_stays(
         string runningPath, bool installedPathUnknown, int failure)
     {

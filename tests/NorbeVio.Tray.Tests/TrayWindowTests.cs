@@ -188,6 +188,35 @@ public sealed class TrayWindowTests
         });
     }
 
+    [Theory]
+    [InlineData(AppVersionSupportState.Unsupported, TrayLanguage.English, "DetailUpdateRequired")]
+    [InlineData(AppVersionSupportState.Stale, TrayLanguage.NorwegianBokmal, "DetailSupportPolicyStale")]
+    public void An_unsupported_version_shows_the_whole_note_under_connect(
+        AppVersionSupportState support, string language, string detailKey)
+    {
+        try
+        {
+            var reply = TrayHarness.Reply(VpnConnectionState.Disconnected);
+            reply = reply with { Status = reply.Status with { AppVersionSupport = support } };
+            TrayHarness.Run(_ => reply, tray =>
+            {
+                tray.Raise("LanguageRequested", new LanguageRequestedEventArgs(language));
+                var detail = tray.Field<Label>("_detailLabel");
+                tray.Pump(() => tray.Shown("_detailLabel") && detail.Text == TrayResources.Get(detailKey));
+
+                using var graphics = detail.CreateGraphics();
+                var needed = graphics.MeasureString(detail.Text, detail.Font, detail.Width);
+                Assert.True(needed.Height <= detail.Height, $"'{detail.Text}' needs {needed.Height} px; the label has {detail.Height}.");
+                Assert.True(tray.Field<Control>("_accountLabel").Top >= detail.Bottom);
+            });
+        }
+        finally
+        {
+            new TraySettingsStore(new TrayLogger()).Save(new TraySettings());
+            TrayLanguage.Apply(TrayLanguage.English);
+        }
+    }
+
     [Fact]
     public void Switching_to_norwegian_retexts_the_window_at_once_and_a_restart_keeps_it()
     {

@@ -395,7 +395,7 @@ internal sealed class MainForm : Form
         y += S(30) + S(Gap);
         _connectButton.Bounds = new Rectangle(x, y, width, S(TrayVisualStyle.ConnectAreaHeight));
         y += _connectButton.Height;
-        y = Place(_detailLabel, x, y, width, S(24));
+        y = Place(_detailLabel, x, y, width, S(44));
         y += S(Gap);
         y = Place(_emailLabel, x, y, width, S(22));
         y = Place(_emailBox, x, y, width, S(30), S(Gap));

@@ -118,6 +118,11 @@ internal sealed class WindowsInstalledTrayPathProvider :
     {
         var programFiles = Environment.GetFolderPath(
             Environment.SpecialFolder.ProgramFiles);
+        if (string.IsNullOrWhiteSpace(programFiles))
+        {
+            throw new InvalidOperationException("The Program Files directory is unavailable.");
+        }
+
         return Path.GetFullPath(Path.Combine(
             programFiles,
             ProductDirectoryName,
