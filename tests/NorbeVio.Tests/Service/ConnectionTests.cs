@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using NorbeVio.Service.Vpn;
 using NorbeVio.Shared.Ipc;
 using NorbeVio.Shared.Models;
@@ -128,5 +129,93 @@ public sealed class ConnectionTests
         var heartbeat = harness.ControlPlane.Heartbeats.Last().Request;
         Assert.True(heartbeat.TunnelConnected);
         Assert.Equal("no-osl-1", heartbeat.CurrentServerId);
+    }
+
+    /// <summary>Connects, takes the tunnel away under the Service, and runs its background work until it enters recovery.</summary>
+    private static async Task<(VpnCoordinator Coordinator, VpnResponse Recovering)> LoseTunnelAsync(ServiceHarness harness)
+    {
+        await harness.SendAsync(VpnCommandType.Connect);
+        File.Delete(TunnelState(harness));
+        var coordinator = harness.Get<VpnCoordinator>();
+        for (var check = 0; check < 3; check++)
+        {
+            await coordinator.RunMaintenanceAsync(CancellationToken.None);
+        }
+
+        return (coordinator, await harness.SendAsync(VpnCommandType.Status));
+    }
+
+    [Fact]
+    public async Task A_tunnel_lost_while_connected_is_recovered_over_the_control_plane_only()
+    {
+        await using var harness = await StartPaidAsync();
+        var (coordinator, recovering) = await LoseTunnelAsync(harness);
+        var securityWhileRecovering = harness.Get<IWindowsNetworkPolicyManager>().SecurityState;
+        var filtersWhileRecovering = Filters(harness).Filters;
+        var routesWhileRecovering = Routes(harness).Routes;
+        var heartbeatsBefore = harness.ControlPlane.Heartbeats.Count;
+
+        await coordinator.RunMaintenanceAsync(CancellationToken.None);
+        var status = await harness.SendAsync(VpnCommandType.Status);
+
+        Assert.Equal(WindowsNetworkSecurityState.RecoveryControlOnly, securityWhileRecovering);
+        Assert.Equal(VpnConnectionState.Connecting, recovering.Status.State);
+        Assert.StartsWith("Validating VPN access", recovering.Status.Message);
+        Assert.Contains(filtersWhileRecovering, filter => filter.Permit && filter.Purpose.StartsWith("recovery control HTTPS") && filter.RemotePort == 443);
+        Assert.DoesNotContain(filtersWhileRecovering, filter => filter.Permit && filter.InterfaceIndex >= 1000);
+        Assert.DoesNotContain(filtersWhileRecovering, filter => filter.Purpose.StartsWith("wireguard endpoint"));
+        Assert.NotEmpty(routesWhileRecovering);
+        Assert.All(routesWhileRecovering, route => Assert.Equal(ManagedRouteKind.ControlPlane, route.Kind));
+        Assert.Equal([false, true], harness.ControlPlane.Heartbeats.Skip(heartbeatsBefore).Select(heartbeat => heartbeat.Request.TunnelConnected));
+
+        Assert.Equal(VpnConnectionState.Connected, status.Status.State);
+        Assert.Equal("no-osl-1", status.Status.ConnectedServerId);
+        Assert.Equal(WindowsNetworkSecurityState.ConnectedSecure, harness.Get<IWindowsNetworkPolicyManager>().SecurityState);
+        Assert.True(File.Exists(TunnelState(harness)));
+        Assert.Contains(Filters(harness).Filters, filter => filter.Permit && filter.InterfaceIndex >= 1000);
+        Assert.Equal(["0.0.0.0/1", "128.0.0.0/1"], Routes(harness).Routes.Select(route => route.Destination + "/" + route.PrefixLength).Order());
+    }
+
+    [Fact]
+    public async Task A_device_revoked_before_the_recovery_check_ends_disconnected_with_policy_and_tunnel_gone()
+    {
+        await using var harness = await StartPaidAsync();
+        var (coordinator, _) = await LoseTunnelAsync(harness);
+        using var http = new HttpClient { BaseAddress = new Uri("https://localhost/") };
+        var login = await http.PostAsJsonAsync("api/auth/login", new ApiLoginRequest { Email = Alice, Password = "alice-password-1" });
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (await login.Content.ReadFromJsonAsync<ApiAuthResponse>())!.AccessToken);
+        (await http.PostAsJsonAsync("api/vpn/revoke-device", new { DeviceId = Assert.Single(harness.ControlPlane.Devices).Id })).EnsureSuccessStatusCode();
+
+        await coordinator.RunMaintenanceAsync(CancellationToken.None);
+        var status = await harness.SendAsync(VpnCommandType.Status);
+
+        Assert.Equal(VpnConnectionState.Disconnected, status.Status.State);
+        Assert.Equal("access_revoked", status.Status.WarningCode);
+        Assert.Equal(WindowsNetworkSecurityState.DisconnectedOpen, harness.Get<IWindowsNetworkPolicyManager>().SecurityState);
+        Assert.False(File.Exists(TunnelState(harness)));
+        Assert.Empty(Filters(harness).Filters);
+        Assert.Empty(Routes(harness).Routes);
+    }
+
+    [Fact]
+    public async Task A_failed_reconnect_keeps_traffic_blocked_until_connect_cleans_up_and_reconnects()
+    {
+        await using var harness = await StartPaidAsync();
+        var (coordinator, _) = await LoseTunnelAsync(harness);
+        Directory.Delete(harness.WireGuardStateDirectory, recursive: true);
+        await File.WriteAllTextAsync(harness.WireGuardStateDirectory, "the tunnel service cannot be installed");
+
+        await coordinator.RunMaintenanceAsync(CancellationToken.None);
+        var revival = await harness.SendAsync(VpnCommandType.Status);
+        var securityAfterFailure = harness.Get<IWindowsNetworkPolicyManager>().SecurityState;
+        File.Delete(harness.WireGuardStateDirectory);
+        var connect = await harness.SendAsync(VpnCommandType.Connect);
+
+        Assert.Equal(VpnConnectionState.Error, revival.Status.State);
+        Assert.StartsWith("Account access is valid", revival.Status.Message);
+        Assert.NotEqual(WindowsNetworkSecurityState.DisconnectedOpen, securityAfterFailure);
+        Assert.True(connect.Success, connect.Message);
+        Assert.Equal(VpnConnectionState.Connected, connect.Status.State);
+        Assert.Equal(WindowsNetworkSecurityState.ConnectedSecure, harness.Get<IWindowsNetworkPolicyManager>().SecurityState);
     }
 }

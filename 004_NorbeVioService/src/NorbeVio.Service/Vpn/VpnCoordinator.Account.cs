@@ -15,6 +15,8 @@ public sealed partial class VpnCoordinator
             return CreateResponse(false, "Enter your email and password.", VpnErrorCodes.CredentialsRequired, account: _account);
         }
 
+        // A sign-in sent while the tunnel recovers is shown through the reconnect status builders.
+        var duringRecovery = _tunnelRecoveryActive;
         await _commandLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -26,6 +28,11 @@ public sealed partial class VpnCoordinator
             catch (CyrafenApiException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.BadRequest or HttpStatusCode.Forbidden)
             {
                 _logger.LogInformation("Cyrafen rejected the sign-in. StatusCode={StatusCode}; ErrorCode={ErrorCode}.", (int)ex.StatusCode, ex.ErrorCode);
+                if (duringRecovery)
+                {
+                    SetStatus(BuildReconnectAuthenticationFailedStateLocked);
+                }
+
                 return CreateResponse(false, "Wrong email or password.", VpnErrorCodes.InvalidCredentials, account: _account);
             }
             catch (Exception ex) when (ex is CyrafenApiException or HttpRequestException or TaskCanceledException or InvalidDataException or IOException)
@@ -89,13 +96,15 @@ public sealed partial class VpnCoordinator
                 }
             }
 
-            SetStatus(status => status with
-            {
-                Account = _account,
-                DeviceId = _identity?.DeviceId,
-                Message = _account.Message,
-                LastUpdatedUtc = _timeProvider.GetUtcNow()
-            });
+            SetStatus(status => duringRecovery
+                ? BuildReconnectReauthenticationStateLocked(status) with { DeviceId = _identity?.DeviceId }
+                : status with
+                {
+                    Account = _account,
+                    DeviceId = _identity?.DeviceId,
+                    Message = _account.Message,
+                    LastUpdatedUtc = _timeProvider.GetUtcNow()
+                });
             _logger.LogInformation("Signed in user {UserId}. AccountState={State}.", _account.UserId, _account.State);
             return CreateResponse(true, _account.Message, account: _account);
         }

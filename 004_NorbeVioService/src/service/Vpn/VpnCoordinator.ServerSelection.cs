@@ -364,6 +364,7 @@ public sealed partial class VpnCoordinator
         bool rejectTransitionState,
         CancellationToken cancellationToken)
     {
+        _tunnelRecoveryActive = false;
         if (!await RefreshConnectionStateAsync(cancellationToken, preserveConfirmedStateOnFailure: true).ConfigureAwait(false))
         {
             SetConnectionStateUnavailableStatus();
