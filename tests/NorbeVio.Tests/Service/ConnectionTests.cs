@@ -131,6 +131,20 @@ public sealed class ConnectionTests
         Assert.Equal("no-osl-1", heartbeat.CurrentServerId);
     }
 
+    [Fact]
+    public async Task Connect_after_the_tunnel_went_away_takes_the_leftover_policy_down_and_connects_again()
+    {
+        await using var harness = await StartPaidAsync();
+        await harness.SendAsync(VpnCommandType.Connect);
+        File.Delete(TunnelState(harness));
+
+        var connect = await harness.SendAsync(VpnCommandType.Connect);
+
+        Assert.True(connect.Success, connect.Message);
+        Assert.Equal(VpnConnectionState.Connected, connect.Status.State);
+        Assert.True(File.Exists(TunnelState(harness)));
+    }
+
     /// <summary>Connects, takes the tunnel away under the Service, and runs its background work until it enters recovery.</summary>
     private static async Task<(VpnCoordinator Coordinator, VpnResponse Recovering)> LoseTunnelAsync(ServiceHarness harness)
     {
