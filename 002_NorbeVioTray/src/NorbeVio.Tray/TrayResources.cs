@@ -36,7 +36,9 @@ internal static class TrayResources
         var assembly = culture.Equals(CultureInfo.InvariantCulture)
             ? typeof(TrayResources).Assembly
             : typeof(TrayResources).Assembly.GetSatelliteAssembly(culture);
-        using var stream = assembly.GetManifestResourceStream("NorbeVio.Tray.Resources.resources")
+        using var stream = assembly.GetManifestResourceStream(culture.Equals(CultureInfo.InvariantCulture)
+                ? "NorbeVio.Tray.Resources.resources"
+                : $"NorbeVio.Tray.Resources.{culture.Name}.resources")
             ?? throw new MissingManifestResourceException(
                 $"Tray resources are missing for culture '{culture.Name}'.");
         using var reader = new ResourceReader(stream);

@@ -110,7 +110,7 @@ public sealed class ClientIdentityStore : IClientIdentityStore
                 return;
             }
             Beta1StorageMigration.BeforeIdentityClear(identityPath);
-            _file.Clear(Path.Combine(_options.DataDirectory, "tunnels", "NorbeVio.conf"));
+            _file.Clear(Path.Combine(NorbeVioPathDefaults.NormalizeDataDirectory(_options.DataDirectory), "tunnels", "NorbeVio.conf"));
             _file.Clear(identityPath);
             _logger.LogInformation(
                 "Cleared Cyrafen-owned client identity and tunnel configuration.");
@@ -126,7 +126,7 @@ public sealed class ClientIdentityStore : IClientIdentityStore
             !string.Equals(Path.GetFileName(fileName), fileName, StringComparison.Ordinal))
         { throw new InvalidOperationException("NorbeVio:ClientIdentityFileName must be a simple file name."); }
 
-        return Path.Combine(_options.DataDirectory, fileName);
+        return Path.Combine(NorbeVioPathDefaults.NormalizeDataDirectory(_options.DataDirectory), fileName);
     }
 
     internal static DeviceIdentityRecord Parse(byte[] bytes)

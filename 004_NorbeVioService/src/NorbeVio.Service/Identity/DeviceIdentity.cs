@@ -105,7 +105,7 @@ public sealed class DeviceIdentity : IDeviceIdentity
                 {
                     var durableSource =
                         await _file.LoadAsync(
-                            Path.Combine(_options.DataDirectory, _options.ClientIdentityFileName),
+                            Path.Combine(NorbeVioPathDefaults.NormalizeDataDirectory(_options.DataDirectory), _options.ClientIdentityFileName),
                             ClientIdentityStore.Purpose,
                             ClientIdentityStore.Parse,
                             cancellationToken).ConfigureAwait(false);
@@ -135,8 +135,8 @@ public sealed class DeviceIdentity : IDeviceIdentity
 
             if (!Beta1StorageMigration.BeginReprovision(ResolveLegacyPath(), owner, replacedDeviceId))
             {
-                _file.Clear(Path.Combine(_options.DataDirectory, "tunnels", "NorbeVio.conf"));
-                _file.Clear(Path.Combine(_options.DataDirectory, _options.ClientIdentityFileName));
+                _file.Clear(Path.Combine(NorbeVioPathDefaults.NormalizeDataDirectory(_options.DataDirectory), "tunnels", "NorbeVio.conf"));
+                _file.Clear(Path.Combine(NorbeVioPathDefaults.NormalizeDataDirectory(_options.DataDirectory), _options.ClientIdentityFileName));
             }
             var keys = _wireGuardKeyPairGenerator.Generate();
             var provisional = new DeviceIdentityRecord

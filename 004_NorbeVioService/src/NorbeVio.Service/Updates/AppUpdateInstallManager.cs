@@ -190,7 +190,7 @@ internal sealed class AppUpdateInstallManager : IAppUpdateInstallManager
             }
 
             var launching = record with { ExpiresAtUtc = _timeProvider.GetUtcNow() + InstallerRunLifetime };
-            if (!await TrySaveAsync(launching, cancellationToken).ConfigureAwait(false))
+            if (!await TrySaveAsync(launching, CancellationToken.None).ConfigureAwait(false))
             {
                 await lease.DisposeAsync().ConfigureAwait(false);
                 return Failure(AppUpdateInstallAuthorizationFailure.AuthorizationStorageFailed, installedVersion);

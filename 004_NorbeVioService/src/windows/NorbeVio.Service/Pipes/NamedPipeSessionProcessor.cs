@@ -35,7 +35,7 @@ public sealed class NamedPipeSessionProcessor
         string? requestId = null;
         VpnCommandType? commandType = null;
         using var reader = new StreamReader(stream, leaveOpen: true);
-        using var writer = new StreamWriter(stream, leaveOpen: true) { AutoFlush = true };
+        var writer = new StreamWriter(stream, leaveOpen: true) { AutoFlush = true };
         VpnResponse? response = null;
 
         try
