@@ -121,7 +121,7 @@ public sealed record AppUpdateInfo
     /// </summary>
     public bool HasValidStateShape()
     {
-        var hasName = !string.IsNullOrWhiteSpace(CandidateId);
+        var hasCandidateId = !string.IsNullOrWhiteSpace(CandidateId);
         var hasInstallerUrl =
             Uri.TryCreate(InstallerUrl, UriKind.Absolute, out var installerUri) &&
             installerUri.Scheme == Uri.UriSchemeHttps;
@@ -144,7 +144,7 @@ public sealed record AppUpdateInfo
                 AppUpdateAuthenticityState.InvalidSignature or
                 AppUpdateAuthenticityState.UntrustedPublicKey;
         var isEmptyCheckShape =
-            !hasName &&
+            !hasCandidateId &&
             string.IsNullOrWhiteSpace(LatestVersion) &&
             string.IsNullOrWhiteSpace(InstallerUrl) &&
             string.IsNullOrWhiteSpace(Sha256) &&
@@ -168,7 +168,7 @@ public sealed record AppUpdateInfo
                 !IsDownloaded,
 
             AppUpdateState.UpToDate =>
-                !hasName &&
+                !hasCandidateId &&
                 !string.IsNullOrWhiteSpace(CurrentVersion) &&
                 !string.IsNullOrWhiteSpace(LatestVersion) &&
                 string.IsNullOrWhiteSpace(InstallerUrl) &&
@@ -182,7 +182,7 @@ public sealed record AppUpdateInfo
                 AuthenticityState == AppUpdateAuthenticityState.NotChecked,
 
             AppUpdateState.UpdateAvailable =>
-                hasName &&
+                hasCandidateId &&
                 hasCandidateMetadata &&
                 !Mandatory &&
                 IsUpdateAvailable &&
@@ -191,7 +191,7 @@ public sealed record AppUpdateInfo
                 AuthenticityState == AppUpdateAuthenticityState.NotChecked,
 
             AppUpdateState.RequiredUpdateAvailable =>
-                hasName &&
+                hasCandidateId &&
                 hasCandidateMetadata &&
                 Mandatory &&
                 IsUpdateAvailable &&
@@ -200,7 +200,7 @@ public sealed record AppUpdateInfo
                 AuthenticityState == AppUpdateAuthenticityState.NotChecked,
 
             AppUpdateState.Downloading or AppUpdateState.DownloadFailed =>
-                hasName &&
+                hasCandidateId &&
                 hasCandidateMetadata &&
                 IsUpdateAvailable &&
                 !IsDownloaded &&
@@ -208,7 +208,7 @@ public sealed record AppUpdateInfo
                 AuthenticityState == AppUpdateAuthenticityState.NotChecked,
 
             AppUpdateState.ReadyToInstall =>
-                hasName &&
+                hasCandidateId &&
                 hasCandidateMetadata &&
                 IsUpdateAvailable &&
                 IsDownloaded &&
@@ -216,7 +216,7 @@ public sealed record AppUpdateInfo
                 isAcceptedAuthenticity,
 
             AppUpdateState.VerificationFailed =>
-                hasName &&
+                hasCandidateId &&
                 hasCandidateMetadata &&
                 IsUpdateAvailable &&
                 !IsDownloaded &&
@@ -272,7 +272,7 @@ public sealed record AppUpdateInfo
         string? downloadedFilePath = null,
         AppUpdateAuthenticityState authenticityState = AppUpdateAuthenticityState.NotChecked)
     {
-        var candidateStates = state is
+        var isCandidateState = state is
             AppUpdateState.UpdateAvailable or
             AppUpdateState.RequiredUpdateAvailable or
             AppUpdateState.Downloading or
@@ -280,7 +280,7 @@ public sealed record AppUpdateInfo
             AppUpdateState.ReadyToInstall or
             AppUpdateState.VerificationFailed;
 
-        if (!candidateStates)
+        if (!isCandidateState)
             throw new ArgumentOutOfRangeException(nameof(state), state, "The state does not represent an update candidate.");
 
         var information = new AppUpdateInfo
