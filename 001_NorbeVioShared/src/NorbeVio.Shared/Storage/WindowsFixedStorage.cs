@@ -49,7 +49,7 @@ public static class WindowsFixedStorage
     }
     public static SafeFileHandle Open(string path, bool absentAllowed = false, bool harden = false)
     {
-        var handle = CreateFile(path, ReadAccess | (harden ? ((uint)WriteDac | WriteOwner) : 0), 3, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
+        var handle = CreateFile(path, ReadAccess | (harden ? (WriteDac | WriteOwner) : 0), ShareRead | ShareWrite, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
         if (!handle.IsInvalid) return handle;
         int error = Marshal.GetLastWin32Error();
         handle.Dispose();
@@ -237,7 +237,7 @@ public static class WindowsFixedStorage
     public static void FlushOsVolume()
     {
         string expectedRoot = Path.GetPathRoot(DataRoot)!;
-        using SafeFileHandle volume = CreateFile(@"\\.\" + expectedRoot[..2], GenericRead | GenericWrite, 3, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
+        using SafeFileHandle volume = CreateFile(@"\\.\" + expectedRoot[..2], GenericRead | GenericWrite, ShareRead | ShareWrite, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
         if (volume.IsInvalid || !FlushFileBuffers(volume)) throw Failure();
     }
     public static void FlushPayload(string root, bool allowUserRead = false)
@@ -247,7 +247,7 @@ public static class WindowsFixedStorage
         {
             for (int attempt = 0; ; )
             {
-                using SafeFileHandle handle = CreateFile(path, 0x40000000, 1, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint, IntPtr.Zero);
+                using SafeFileHandle handle = CreateFile(path, GenericWrite, ShareRead, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint, IntPtr.Zero);
                 if (!handle.IsInvalid)
                 {
                     if (!FlushFileBuffers(handle)) throw Failure();
