@@ -458,7 +458,7 @@ internal sealed class StandInState
             ServerId = server.Id,
             ServerName = server.Name,
             AssignedAddress = device.AssignedAddress,
-            Dns = server.DNS,
+            Dns = server.Dns,
             PeerPublicKey = server.PublicKey,
             Endpoint = $"{server.EndpointHost}:{server.EndpointPort}",
             AllowedIps = server.AllowedIps

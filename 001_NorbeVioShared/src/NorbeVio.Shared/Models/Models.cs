@@ -29,7 +29,7 @@ public sealed record ApiServerInfo
     public int EndpointPort { get; init; }
     public string PublicKey { get; init; } = string.Empty;
     public string AllowedIps { get; init; } = string.Empty;
-    public string DNS { get; init; } = string.Empty;
+    public string Dns { get; init; } = string.Empty;
     public int CapacityLimit { get; init; }
 }
 

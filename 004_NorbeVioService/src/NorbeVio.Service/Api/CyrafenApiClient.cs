@@ -518,7 +518,7 @@ public sealed class CyrafenApiClient : ICyrafenApiClient
             Endpoint = $"{server.EndpointHost}:{server.EndpointPort}",
             PublicKey = server.PublicKey,
             AllowedIps = server.AllowedIps,
-            Dns = server.DNS,
+            Dns = server.Dns,
             Status = "online"
         };
     }
