@@ -47,7 +47,7 @@ internal static partial class Program
 
         using (var identity = WindowsIdentity.GetCurrent())
         {
-            if (!(new WindowsPrincipal(identity)?.IsInRole(WindowsBuiltInRole.Administrator) ?? false))
+            if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
             {
                 lifecycleLogger.Write("failed", ElevationRequiredExitCode);
                 await Console.Error.WriteLineAsync(
@@ -161,14 +161,13 @@ internal static partial class Program
     {
         try
         {
-            var response = await client.SendAsync(new VpnCommand
+            return await client.SendAsync(new VpnCommand
             {
                 Command = commandType,
                 RequestedBy = "NorbeVio.UpdateHandoff.exe",
                 AppUpdateInstallAuthorizationId = authorizationId,
                 AppUpdateInstallerExitCode = installerExitCode
             }).ConfigureAwait(false);
-            return response;
         }
         catch (Exception ex) when (IsPipeFailure(ex))
         {
