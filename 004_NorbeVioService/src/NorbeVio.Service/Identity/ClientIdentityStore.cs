@@ -42,12 +42,11 @@ public sealed class ClientIdentityStore : IClientIdentityStore
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var identity = await _file.LoadAsync(
+            return await _file.LoadAsync(
                 ResolveLegacyPath(),
                 Purpose,
                 Parse,
                 cancellationToken).ConfigureAwait(false);
-            return identity;
         }
         finally
         { _gate.Release(); }

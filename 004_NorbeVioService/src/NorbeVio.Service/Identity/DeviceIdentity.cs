@@ -53,8 +53,7 @@ public sealed class DeviceIdentity : IDeviceIdentity
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var existingTask = LoadCoreAsync(cancellationToken);
-            var existing = await existingTask.ConfigureAwait(false);
+            var existing = await LoadCoreAsync(cancellationToken).ConfigureAwait(false);
             if (existing is not null)
             {
                 RequireOwner(existing, owner);
