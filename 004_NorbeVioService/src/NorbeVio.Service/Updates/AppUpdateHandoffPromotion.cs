@@ -122,8 +122,8 @@ internal static class AppUpdateHandoffPromotion
             throw;
         }
 
-        var removedStalePrevious = Directory.Exists(previousDirectory);
-        if (removedStalePrevious)
+        var keptStalePrevious = Directory.Exists(previousDirectory);
+        if (keptStalePrevious)
         {
             RejectReparsePoint(
                 previousDirectory,
@@ -131,7 +131,7 @@ internal static class AppUpdateHandoffPromotion
             if (Directory.Exists(currentDirectory))
             {
                 Directory.Delete(previousDirectory, recursive: true);
-                removedStalePrevious = false;
+                keptStalePrevious = false;
             }
         }
         var movedCurrentToPrevious = false;
@@ -158,7 +158,7 @@ internal static class AppUpdateHandoffPromotion
             throw;
         }
 
-        if (removedStalePrevious || Directory.Exists(previousDirectory))
+        if (keptStalePrevious || Directory.Exists(previousDirectory))
         {
             try
             {
