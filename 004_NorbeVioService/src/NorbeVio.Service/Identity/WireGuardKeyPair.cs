@@ -29,7 +29,7 @@ public sealed class WireGuardKeyPairGenerator : IWireGuardKeyPairGenerator
 {
     public WireGuardKeyPair Generate()
     {
-        var privateKey = RandomNumberGenerator.GetBytes(32);
+        var privateKey = RandomNumberGenerator.GetBytes(X25519.ScalarSize);
         try
         {
             privateKey[0] &= 248;
