@@ -44,16 +44,16 @@ public sealed partial class VpnCoordinator
         }
 
         if (prepareResult.Failure is AppUpdateInstallAuthorizationFailure.VerificationFailed
-            && GetAppUpdateCandidateSnapshot() is var (updateSnapshot, verifiedCandidate, verifiedDownloadPath)
+            && GetAppUpdateCandidateSnapshot() is var (updateSnapshot, verifiedCandidate, verifiedCandidateId)
             && verifiedCandidate is not null
-            && !string.IsNullOrWhiteSpace(verifiedDownloadPath))
+            && !string.IsNullOrWhiteSpace(verifiedCandidateId))
         {
             var verificationStatus = prepareResult.AuthenticityState is AppUpdateAuthenticityState.NotChecked
                 ? AppUpdateAuthenticityState.UntrustedPublicKey
                 : prepareResult.AuthenticityState;
             var failedUpdate = BuildCandidateUpdate(
                 verifiedCandidate,
-                verifiedDownloadPath,
+                verifiedCandidateId,
                 AppUpdateState.VerificationFailed,
                 authenticityState: verificationStatus);
             SetAppUpdate(failedUpdate);

@@ -386,9 +386,9 @@ public sealed partial class VpnCoordinator
 
         ClearWarning(null);
 
-        var hasRecoveryController = _wireGuardController as IWindowsWireGuardRecoveryController;
-        var requiresWindowsSecurityTeardown = hasRecoveryController is not null
-            && hasRecoveryController.NetworkSecurityState != WindowsNetworkSecurityState.DisconnectedOpen;
+        var recoveryController = _wireGuardController as IWindowsWireGuardRecoveryController;
+        var requiresWindowsSecurityTeardown = recoveryController is not null
+            && recoveryController.NetworkSecurityState != WindowsNetworkSecurityState.DisconnectedOpen;
         if (status.State != VpnConnectionState.Disconnected || requiresWindowsSecurityTeardown)
         {
             SetStatus(previous => previous with
