@@ -145,8 +145,7 @@ public sealed partial class VpnCoordinator : IWindowsNetworkChangeTransition, IV
         }
 
         _identity = identity;
-        var selectedServerId = await _selectedServerStore.LoadAsync(cancellationToken).ConfigureAwait(false);
-        _selectedServerId = selectedServerId;
+        _selectedServerId = await _selectedServerStore.LoadAsync(cancellationToken).ConfigureAwait(false);
         if (pendingMigration is not null && SameUser(pendingMigration.OwnerUserId, _account.UserId!))
         {
             _selectedServerId = pendingMigration.DestinationServerId;
