@@ -43,7 +43,7 @@ public sealed class WindowsNetworkPolicyOwnershipStore : IWindowsNetworkPolicyOw
         {
             throw new InvalidDataException("The Cyrafen Windows network-policy ownership record is malformed.", exception);
         }
-        if (ownership is null || ownership.SchemaVersion != 1 || ownership.Generation == Guid.Empty ||
+        if (ownership is null || ownership.SchemaVersion != WindowsNetworkPolicyOwnership.CurrentSchemaVersion || ownership.Generation == Guid.Empty ||
             string.IsNullOrWhiteSpace(ownership.State) || string.IsNullOrWhiteSpace(ownership.ControlHost) ||
             ownership.ControlAddresses is null || ownership.Routes is null || ownership.Filters is null ||
             ownership.Routes.Any(route => route is null) || ownership.Filters.Any(filter => filter is null))
