@@ -158,13 +158,12 @@ public sealed class WindowsNetworkPolicyManager : IWindowsNetworkPolicyManager
         {
             var preparedFilters = BuildPreparingFilters(plan);
             var preparedRoutes = Array.Empty<ManagedRouteRecord>();
-            var preparedRecord = plan with
+            plan = plan with
             {
                 InstalledFilters = ToPlannedFilters(preparedFilters),
                 InstalledRoutes = preparedRoutes
             };
 
-            plan = preparedRecord;
             SetState(WindowsNetworkSecurityState.PreparingBlocked);
             await SaveOwnershipAsync(plan, SecurityState, cancellationToken).ConfigureAwait(false);
             try
@@ -347,7 +346,7 @@ public sealed class WindowsNetworkPolicyManager : IWindowsNetworkPolicyManager
         if (!response.IsSuccessStatusCode)
         {
             throw new IOException(
-                $"The Cyrafen in-tunnel control-plane probe returned HTTP {(int)response.StatusCode}.");
+                $"The Cyrafen in-tunnel control-plane probe returned HTTP {statusCode}.");
         }
     }
 
