@@ -85,7 +85,7 @@ public sealed class WindowsNetworkPolicyManager : IWindowsNetworkPolicyManager
             if (!physicalRoutes.TryGetValue(AddressFamily.InterNetwork, out var physicalIpv4))
             {
                 throw new IOException(
-                    "dev.24 requires an IPv4 physical path; native tunneled IPv6 is intentionally disabled.");
+                    "NorbeVio requires an IPv4 physical path; native tunneled IPv6 is intentionally disabled.");
             }
 
             IReadOnlyDictionary<AddressFamily, PhysicalRouteCandidate> requiredPhysicalRoutes =
