@@ -50,8 +50,7 @@ internal sealed class TrayColorTransition
 
     public void Retarget(Color target, long nowMilliseconds)
     {
-        var current = GetValue(nowMilliseconds);
-        _start = current;
+        _start = GetValue(nowMilliseconds);
         _target = target;
         _startedAtMilliseconds = nowMilliseconds;
     }

@@ -222,8 +222,7 @@ internal sealed class TrayUpdatePresentationPolicy
 
     private static string GetRequiredCandidateId(AppUpdateInfo update)
     {
-        var candidateId = NormalizeCandidateId(update.CandidateId);
-        return candidateId
+        return NormalizeCandidateId(update.CandidateId)
             ?? throw new InvalidOperationException("An available app update must have a candidate id.");
     }
 
