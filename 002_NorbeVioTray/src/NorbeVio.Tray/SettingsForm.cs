@@ -19,7 +19,7 @@ internal sealed class SettingsForm : WinForms.Form
     {
         Icon = windowIcon;
         _language = settings.Language;
-        AutoScaleDimensions = new Drawing.SizeF(96F, 96F);
+        AutoScaleDimensions = new Drawing.SizeF(TrayDpiLayout.BaselineDpi, TrayDpiLayout.BaselineDpi);
         AutoScaleMode = WinForms.AutoScaleMode.Dpi;
         Text = TrayResources.Get("SettingsWindowTitle");
         StartPosition = WinForms.FormStartPosition.CenterParent;
@@ -38,7 +38,7 @@ internal sealed class SettingsForm : WinForms.Form
             BackColor = BackgroundColor,
             ColumnCount = 1,
             RowCount = 4,
-            Padding = new WinForms.Padding(22),
+            Padding = new WinForms.Padding(TrayVisualStyle.OuterPadding),
             GrowStyle = WinForms.TableLayoutPanelGrowStyle.FixedSize
         };
 
@@ -166,7 +166,7 @@ internal sealed class SettingsForm : WinForms.Form
             Text = text,
             AutoSize = true,
             AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink,
-            MinimumSize = new Drawing.Size(92, 34),
+            MinimumSize = new Drawing.Size(TrayVisualStyle.ButtonMinimumWidth, 34),
             Padding = new WinForms.Padding(12, 0, 12, 0),
             FlatStyle = WinForms.FlatStyle.Flat,
             BackColor = SurfaceColor,
