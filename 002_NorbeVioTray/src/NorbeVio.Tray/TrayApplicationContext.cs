@@ -363,7 +363,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         catch (InvalidOperationException ex)
         {
             _logger.Error("The current update presentation did not contain a Service-issued candidate id.", ex);
-            _updateFeedbackErrorCode = "app_update_candidate_required";
+            _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateCandidateRequired;
             _keepUpdateFeedbackVisible = true;
             _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
             ApplyStatus(_lastStatus);
@@ -410,7 +410,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                         installation!.AuthorizationId);
                 }
 
-                _updateFeedbackErrorCode = "app_update_install_authorization_failed";
+                _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateInstallAuthorizationFailed;
                 ShowSafeInstallMessage("ErrorUpdateInstallationFailed", MessageBoxIcon.Error);
                 return;
             }
@@ -423,7 +423,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     VpnCommandType.ReleaseAppUpdateInstall,
                     installation.AuthorizationId);
                 _installationFeedbackState = null;
-                _updateFeedbackErrorCode = "app_update_uac_canceled";
+                _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateUacCanceled;
                 _keepUpdateFeedbackVisible = true;
                 _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
                 ShowSafeInstallMessage("ResponseUpdateUacCanceled", MessageBoxIcon.Information);
@@ -437,7 +437,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     VpnCommandType.ReleaseAppUpdateInstallLaunchFailure,
                     installation.AuthorizationId);
                 _installationFeedbackState = AppUpdateInstallationState.Failed;
-                _updateFeedbackErrorCode = "app_update_install_launch_failed";
+                _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateInstallLaunchFailed;
                 _keepUpdateFeedbackVisible = true;
                 _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
                 ShowSafeInstallMessage("ErrorUpdateInstallationFailed", MessageBoxIcon.Error);
@@ -461,13 +461,13 @@ internal sealed class TrayApplicationContext : ApplicationContext
         catch (InvalidOperationException ex)
         {
             _logger.Error("The current update presentation cannot request installation.", ex);
-            _updateFeedbackErrorCode = "app_update_not_ready";
+            _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateNotReady;
             ShowSafeInstallMessage("ErrorUpdateNotReady", MessageBoxIcon.Error);
         }
         catch (Exception ex)
         {
             _logger.Error("App update installation handoff failed.", ex);
-            _updateFeedbackErrorCode = "app_update_install_failed";
+            _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateInstallFailed;
             ShowSafeInstallMessage("ErrorUpdateInstallationFailed", MessageBoxIcon.Error);
         }
         finally
@@ -774,7 +774,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _logger.Error("The app update installer exited while the old Tray was still running.");
         await SendInstallLifecycleAsync(VpnCommandType.ReportAppUpdateInstallerExited, authorizationId);
         _installationFeedbackState = AppUpdateInstallationState.Failed;
-        _updateFeedbackErrorCode = "app_update_install_failed";
+        _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateInstallFailed;
         _keepUpdateFeedbackVisible = true;
         _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
         SetBusy(false);
@@ -1218,7 +1218,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
 
         _installationFeedbackState = AppUpdateInstallationState.Failed;
-        _updateFeedbackErrorCode = "app_update_install_failed";
+        _updateFeedbackErrorCode = VpnErrorCodes.AppUpdateInstallFailed;
         _keepUpdateFeedbackVisible = true;
         _showUpdateDeferredFeedback = false;
         _updateFeedbackExpiresAtUtc = DateTimeOffset.UtcNow + UpdateFeedbackDuration;
@@ -1296,7 +1296,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _lastObservedInstallationOutcomeId = installation.AuthorizationId;
         _installationFeedbackState = installation.State;
         _updateFeedbackErrorCode = installation.State == AppUpdateInstallationState.Failed
-            ? "app_update_install_failed"
+            ? VpnErrorCodes.AppUpdateInstallFailed
             : null;
         _keepUpdateFeedbackVisible = true;
         _showUpdateDeferredFeedback = false;
