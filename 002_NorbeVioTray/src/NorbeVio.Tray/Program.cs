@@ -15,16 +15,16 @@ internal static class Program
         using var showWindowSignal = new EventWaitHandle(
             initialState: false,
             EventResetMode.AutoReset,
-            "Local\\NorbeVioTrayShowWindow");
+            SingleInstanceNames.ShowWindowEventName);
         using var updateShutdownSignal = new EventWaitHandle(
             initialState: false,
             EventResetMode.AutoReset,
-            "Local\\NorbeVioTrayUpdateShutdown");
+            SingleInstanceNames.UpdateShutdownEventName);
         using var uninstallShutdownSignal = new EventWaitHandle(
             initialState: false,
             EventResetMode.AutoReset,
-            "Local\\NorbeVioTrayUninstallShutdown");
-        using var mutex = new Mutex(initiallyOwned: true, "Local\\NorbeVioTray", out var isFirstInstance);
+            SingleInstanceNames.UninstallShutdownEventName);
+        using var mutex = new Mutex(initiallyOwned: true, SingleInstanceNames.MutexName, out var isFirstInstance);
         if (!isFirstInstance)
         {
             logger.Info("Second application instance detected. Signaling the existing instance to show the main window.");
@@ -41,7 +41,7 @@ internal static class Program
         var isPostSuccessfulUpdateLaunch = args.Any(argument =>
             string.Equals(argument, "--cyrafen-post-update", StringComparison.OrdinalIgnoreCase));
         Application.Run(new TrayApplicationContext(
-            new NamedPipeVpnClient(".", "norbevio-service"),
+            new NamedPipeVpnClient(".", NamedPipeVpnClient.DefaultPipeName),
             showWindowSignal,
             updateShutdownSignal,
             uninstallShutdownSignal,
