@@ -27,7 +27,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly Image _connectArtwork;
     private readonly Icon _windowIcon;
     private readonly System.Windows.Forms.Timer _statusTimer;
-    private readonly System.Windows.Forms.Timer _showWindowSignalTimer;
+    private readonly System.Windows.Forms.Timer _signalTimer;
 
     private WindowsTaskbarOverlay? _taskbarOverlay;
     private MainForm? _mainForm;
@@ -128,11 +128,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
             var context = (TrayApplicationContext)state!;
             Interlocked.Exchange(ref context._pendingUninstallShutdownSignal, 1);
         }, this, Timeout.Infinite, executeOnlyOnce: false);
-        _showWindowSignalTimer = new System.Windows.Forms.Timer
+        _signalTimer = new System.Windows.Forms.Timer
         {
             Interval = 250
         };
-        _showWindowSignalTimer.Tick += (_, _) =>
+        _signalTimer.Tick += (_, _) =>
         {
             if (Interlocked.Exchange(ref _pendingUninstallShutdownSignal, 0) == 1)
             {
@@ -159,7 +159,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 ShowMainWindow();
             }
         };
-        _showWindowSignalTimer.Start();
+        _signalTimer.Start();
 
         ApplyServerSelection(Array.Empty<ServerEndpoint>(), null);
         ApplyStatus(_lastStatus);
@@ -172,7 +172,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _isExiting = true;
         _mutationRequests.Cancel();
         _statusTimer.Stop();
-        _showWindowSignalTimer.Stop();
+        _signalTimer.Stop();
         _showWindowWaitHandle.Unregister(null);
         _updateShutdownWaitHandle.Unregister(null);
         _uninstallShutdownWaitHandle.Unregister(null);
@@ -202,7 +202,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _horizontalLogo.Dispose();
         _brandLogo.Dispose();
 
-        _showWindowSignalTimer.Dispose();
+        _signalTimer.Dispose();
         _statusTimer.Dispose();
         DisposeActiveInstallerProcess();
         _logger.Info("Windows application context exited.");
